@@ -1,0 +1,37 @@
+/*
+ * Helpers for a self-test of the native cleaning code. They build a chunk object whose coarse grid
+ * is filled with 255 and whose refined array is empty, then check that its single page kept
+ * identical data and raw bytes. Any failed condition throws through Require.
+ */
+using System.Linq;
+namespace MoonDedicated
+{
+    internal static partial class NativeCleaningChecks
+    {
+        static nint chunkClass, pageClass;
+        /// <summary>
+        /// Allocates the object and then runs its parameterless constructor, so its fields start as
+        /// the constructor sets them.
+        /// </summary>
+        static nint New(nint klass) { var o = Il2.New(klass); Il2.Invoke(Il2.Method(klass, ".ctor", 0), o); return o; }
+        static void Require(bool value, string message) { if (!value) throw new InvalidOperationException("Native cleaning check: " + message); }
+        static nint Snapshot()
+        {
+            var chunk = New(chunkClass);
+            // The coarse grid holds 129 × 129 = 16641 bytes, all 255.
+            Il2.SetRef(chunk, Il2.Field(chunkClass, "coarse"), Array(Enumerable.Repeat((byte)255, 129 * 129).ToArray()));
+            Il2.SetRef(chunk, Il2.Field(chunkClass, "refined"), Il2.NewArray(Il2.CorlibClass("System", "Int32"), 0));
+            return chunk;
+        }
+        static void CheckPage(nint chunk, byte[] expected)
+        {
+            var pages = Il2.GetRef(chunk, Il2.Field(chunkClass, "pages"));
+            Require(Il2.Int(Il2.Invoke(Il2.Method(Il2.ClassOf(pages), "get_Count", 0), pages)) == 1, "page count changed");
+            var page = First(pages);
+            foreach (var name in new[] { "data", "raw" })
+            {
+                Require(Bytes(Il2.GetRef(page, Il2.Field(pageClass, name))).SequenceEqual(expected), name + " pixels changed during save/restore");
+            }
+        }
+    }
+}

@@ -49,6 +49,99 @@ internal static class Game
 		if (value == 0) Missing.Add(label);
 		return value;
 	}
+	private static nint K(string name)
+	{
+		var klass = C(name);
+		if (klass == 0) Missing.Add(name);
+		return klass;
+	}
+	/// <summary>
+	/// Looks up every class, method and field the hooks and wrappers use. Everything is tried, so
+	/// Missing names all that failed; the result is false when anything is missing.
+	/// </summary>
+	public static bool Resolve()
+	{
+		Missing.Clear();
+		Image = Il2.Image("Assembly-CSharp.dll");
+		SteamworksImage = Il2.Image("com.rlabrecque.steamworks.net.dll");
+		CoreImage = Il2.Image("UnityEngine.CoreModule.dll");
+		if (Image == 0) Missing.Add("Assembly-CSharp.dll");
+		if (SteamworksImage == 0) Missing.Add("com.rlabrecque.steamworks.net.dll");
+		if (CoreImage == 0) Missing.Add("UnityEngine.CoreModule.dll");
+		KSteam = K("MoonSteam"); KSession = K("MoonSession"); KLobby = K("MoonLobby"); KCrew = K("MoonCrew");
+		KJoin = K("MoonJoin"); KNewHire = K("MoonNewHire"); KWorld = K("MoonWorld"); KSaveSlots = K("MoonSaveSlots");
+		KMenu = K("MoonMainMenu"); KIntro = K("MoonIntro"); KLoading = K("MoonLoading");
+		KMember = Il2.Nested(KLobby, "Member");
+		if (KMember == 0) Missing.Add("MoonLobby.Member");
+		M_SteamInitialized = M(KSteam, "get_Initialized", 0, "MoonSteam.Initialized");
+		M_SetInitialized = M(KSteam, "set_Initialized", 1, "MoonSteam.Initialized setter");
+		M_SetSteamId = M(KSteam, "set_SteamId", 1, "MoonSteam.SteamId setter");
+		M_SetPersona = M(KSteam, "set_PersonaName", 1, "MoonSteam.PersonaName setter");
+		M_GetPersona = M(KSteam, "get_PersonaName", 0, "MoonSteam.PersonaName");
+		M_InMenu = M(KSession, "get_InMenu", 0, "MoonSession.InMenu");
+		M_InGame = M(KSession, "get_InGame", 0, "MoonSession.InGame");
+		M_Loading = M(KLoading, "get_IsLoading", 0, "MoonLoading.IsLoading");
+		M_SessionStartShift = M(KSession, "StartShift", 0, "MoonSession.StartShift");
+		M_Load = M(KSession, "LoadSelectedSlot", 0, "MoonSession.LoadSelectedSlot");
+		M_QuitGame = M(KSession, "QuitGame", 0, "MoonSession.QuitGame");
+		M_InLobby = M(KLobby, "get_InLobby", 0, "MoonLobby.InLobby");
+		M_IsHost = M(KLobby, "get_IsHost", 0, "MoonLobby.IsHost");
+		M_Busy = M(KLobby, "get_Busy", 0, "MoonLobby.Busy");
+		M_ShiftStarted = M(KLobby, "get_ShiftStarted", 0, "MoonLobby.ShiftStarted");
+		M_SetSlot = M(KSaveSlots, "set_Selected", 1, "MoonSaveSlots.Selected setter");
+		M_Dismiss = M(KNewHire, "Dismiss", 0, "MoonNewHire.Dismiss");
+		M_NewHireActive = M(KNewHire, "get_Active", 0, "MoonNewHire.Active");
+		M_CrewInstance = M(KCrew, "get_Instance", 0, "MoonCrew.Instance");
+		M_BeginJoin = M(KJoin, "Begin", 0, "MoonJoin.Begin");
+		M_JoinCtor = M(KJoin, ".ctor", 1, "MoonJoin constructor");
+		M_SaveProgress = M(KWorld, "SaveProgress", 0, "MoonWorld.SaveProgress");
+		F_CrewBound = F(KCrew, "bound", "MoonCrew.bound");
+		F_GameScene = F(KSession, "gameScene", "MoonSession.gameScene");
+		F_WorldProgress = F(KWorld, "progress", "MoonWorld.progress");
+		F_WorldRegions = F(KWorld, "regions", "MoonWorld.regions");
+		F_Members = F(KLobby, "members", "MoonLobby.members");
+		F_MemberId = F(KMember, "id", "Member.id");
+		F_MemberName = F(KMember, "name", "Member.name");
+		F_MemberLook = F(KMember, "look", "Member.look");
+		F_MemberReady = F(KMember, "ready", "Member.ready");
+		F_MemberHost = F(KMember, "host", "Member.host");
+		F_MemberLocal = F(KMember, "local", "Member.local");
+		// The member list's own class gives Add and Clear, so the list must exist by now.
+		var list = Il2.ClassOf(F_Members == 0 ? 0 : Il2.GetStaticRef(F_Members));
+		ListAdd = M(list, "Add", 1, "MoonLobby.members.Add");
+		ListClear = M(list, "Clear", 0, "MoonLobby.members.Clear");
+		F_LobbyChanged = F(KLobby, "LobbyChanged", "MoonLobby.LobbyChanged");
+		if (Missing.Count > 0) return false;
+		Log.Info("game classes resolved");
+		return true;
+	}
+
+	/// <summary>
+	/// Writes each resolved game class, and its nested classes, with its methods (return and
+	/// parameter types, attribute flags) and fields (type, offset, flags).
+	/// </summary>
+	public static void DumpClasses(string path)
+	{
+		var text = new System.Text.StringBuilder();
+		void Dump(nint klass, string indent)
+		{
+			text.Append(indent).Append("class ").AppendLine(Il2.ClassName(klass));
+			foreach (var m in Il2.Methods(klass))
+			{
+				var parameters = Enumerable.Range(0, Il2.ParamCount(m)).Select(i => Il2.ParamType(m, i));
+				text.Append(indent).Append("  method ").Append(Il2.ReturnType(m)).Append(' ').Append(Il2.MethodName(m))
+					.Append('(').Append(string.Join(", ", parameters)).Append(") flags 0x").AppendLine(Il2.Flags(m).ToString("x"));
+			}
+			foreach (var f in Il2.Fields(klass))
+				text.Append(indent).Append("  field ").Append(Il2.FieldType(f)).Append(' ').Append(Il2.FieldName(f))
+					.Append(" offset ").Append(Il2.FieldOffset(f)).Append(" flags 0x").AppendLine(Il2.FieldFlags(f).ToString("x"));
+			foreach (var nested in Il2.NestedTypes(klass)) Dump(nested, indent + "  ");
+		}
+		foreach (var klass in new[] { KSteam, KSession, KLobby, KCrew, KJoin, KNewHire, KWorld, KSaveSlots, KMenu, KIntro, KLoading }.Where(k => k != 0))
+			Dump(klass, "");
+		File.WriteAllText(path, text.ToString());
+		Log.Info("class dump written to " + path);
+	}
 	public static bool SteamReady() => Il2.CallBool(M_SteamInitialized, 0);
 	public static bool InMenu() => Il2.CallBool(M_InMenu, 0);
 	public static bool InGame() => Il2.CallBool(M_InGame, 0);
@@ -119,4 +212,11 @@ internal static class Game
 		StaticBool("<IsHost>k__BackingField", false);
 		StaticBool("<ShiftStarted>k__BackingField", false);
 	}
+
+	/// <summary>
+	/// Calls one of the Steamworks interface accessors compiled into the game, such as
+	/// SteamAPI_SteamUser_v023, and returns the interface pointer.
+	/// </summary>
+	public static nint SteamInterface(string accessor)
+		=> Il2.Unbox<nint>(Il2.Invoke(Il2.Method(Il2.Class(SteamworksImage, "Steamworks", "NativeMethods"), accessor, 0)));
 }

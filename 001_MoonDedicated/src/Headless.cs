@@ -134,4 +134,10 @@ internal static partial class Headless
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void VisualSnapshotBudget(nint self, nint pages, float time, float duration, int budget, nint mi);
+
+    /// <summary>
+    /// The progress texture is the game's Texture2DArray; its name, filter and wrap setters are
+    /// skipped because the headless constructor never created GPU storage for it.
+    /// </summary>
+    private static bool IsProgressTexture(nint self) => self != 0 && Il2.ClassOf(self) == texArray;
 }

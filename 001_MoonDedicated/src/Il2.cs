@@ -227,12 +227,194 @@ internal static partial class Il2
         return method == 0 ? 0 : *(nint*)method;
     }
 
-    public static nint Invoke(nint method, nint self, params nint[] args)
+    public static nint Invoke(nint method, nint self = 0, params nint[] args)
     {
-        // TryInvoke's own result is discarded; the caller gets the out exception pointer.
-        TryInvoke(method, self, out nint exc, args);
-        return exc;
+        // TryInvoke's success flag is discarded; the caller gets the returned object, which is
+        // zero when the call threw (LastError then says why).
+        TryInvoke(method, self, out nint result, args);
+        return result;
     }
+
+    /// <summary>
+    /// Each argument is passed as is: an object pointer, or the address of a value-type argument.
+    /// A thrown exception gives false, a zero result and LastError from format_exception.
+    /// </summary>
+    public unsafe static bool TryInvoke(nint method, nint self, out nint result, params nint[] args)
+    {
+        result = 0;
+        if (method == 0) { LastError = "method not found"; return false; }
+        nint exception = 0;
+        fixed (nint* argv = args) result = runtime_invoke(method, self, (void**)argv, &exception);
+        if (exception == 0) return true;
+        byte* message = stackalloc byte[4096];
+        format_exception(exception, message, 2048);
+        format_stack_trace(exception, message + 2048, 2048);
+        LastError = Utf8(message) + " " + Utf8(message + 2048);
+        result = 0;
+        return false;
+    }
+
+    /// <summary>
+    /// Looks an image up by file name among the domain's assemblies; found images are cached.
+    /// </summary>
+    public unsafe static nint Image(string name)
+    {
+        if (images.TryGetValue(name, out var cached)) return cached;
+        nuint count = 0;
+        nint* assemblies = domain_get_assemblies(domain_get(), &count);
+        for (nuint i = 0; i < count; i++)
+        {
+            nint image = assembly_get_image(assemblies[i]);
+            if (Utf8(image_get_name(image)) == name) return images[name] = image;
+        }
+        return 0;
+    }
+
+    public unsafe static nint Class(nint image, string ns, string name)
+    {
+        if (image == 0) return 0;
+        using CStr n = new(ns), c = new(name);
+        return class_from_name(image, n.P, c.P);
+    }
+
+    public unsafe static nint CorlibClass(string ns, string name) => Class(get_corlib(), ns, name);
+
+    public unsafe static nint Method(nint klass, string name, int argc)
+    {
+        if (klass == 0) return 0;
+        using CStr n = new(name);
+        return class_get_method_from_name(klass, n.P, argc);
+    }
+
+    public unsafe static nint Field(nint klass, string name)
+    {
+        if (klass == 0) return 0;
+        using CStr n = new(name);
+        return class_get_field_from_name(klass, n.P);
+    }
+
+    public unsafe static IEnumerable<nint> Methods(nint klass)
+    {
+        var found = new List<nint>();
+        nint iterator = 0, m;
+        if (klass != 0) while ((m = class_get_methods(klass, &iterator)) != 0) found.Add(m);
+        return found;
+    }
+
+    public unsafe static IEnumerable<nint> Fields(nint klass)
+    {
+        var found = new List<nint>();
+        nint iterator = 0, f;
+        if (klass != 0) while ((f = class_get_fields(klass, &iterator)) != 0) found.Add(f);
+        return found;
+    }
+
+    public unsafe static IEnumerable<nint> NestedTypes(nint klass)
+    {
+        var found = new List<nint>();
+        nint iterator = 0, k;
+        if (klass != 0) while ((k = class_get_nested_types(klass, &iterator)) != 0) found.Add(k);
+        return found;
+    }
+
+    /// <summary>
+    /// The first method with this name that the predicate accepts, for overloads that name and
+    /// argument count can't tell apart.
+    /// </summary>
+    public unsafe static nint FindMethod(nint klass, string name, Func<nint, bool> match)
+        => Methods(klass).FirstOrDefault(m => MethodName(m) == name && match(m));
+
+    public unsafe static nint Nested(nint klass, string name)
+        => NestedTypes(klass).FirstOrDefault(k => ClassName(k) == name);
+
+    public unsafe static string ClassName(nint klass) => Utf8(class_get_name(klass));
+    public unsafe static string MethodName(nint method) => Utf8(method_get_name(method));
+    public unsafe static int ParamCount(nint method) => method == 0 ? -1 : (int)method_get_param_count(method);
+    public unsafe static string ParamType(nint method, int index) => Utf8(type_get_name(method_get_param(method, (uint)index)));
+    public unsafe static string ReturnType(nint method) => Utf8(type_get_name(method_get_return_type(method)));
+
+    /// <summary>
+    /// Attribute flags of the method, with 0x10 marking a static one.
+    /// </summary>
+    public unsafe static uint Flags(nint method) { uint implementation; return method_get_flags(method, &implementation); }
+    public static bool IsStatic(nint method) => (Flags(method) & 0x10) != 0;
+    public unsafe static string FieldName(nint field) => Utf8(field_get_name(field));
+    public unsafe static string FieldType(nint field) => Utf8(type_get_name(field_get_type(field)));
+    public unsafe static int FieldOffset(nint field) => field_get_offset(field);
+    public unsafe static int FieldFlags(nint field) => field_get_flags(field);
+
+    public unsafe static nint ClassOf(nint obj) => obj == 0 ? 0 : object_get_class(obj);
+    public unsafe static nint New(nint klass) => klass == 0 ? 0 : object_new(klass);
+
+    public unsafe static nint NewString(string value)
+    {
+        using CStr s = new(value);
+        return string_new(s.P);
+    }
+
+    public unsafe static string ReadString(nint str) => str == 0 ? "" : new string(string_chars(str), 0, string_length(str));
+    public unsafe static nint NewArray(nint elementClass, int length) => array_new(elementClass, (nuint)length);
+    public unsafe static int ArrayLength(nint array) => array == 0 ? 0 : (int)array_length(array);
+
+    /// <summary>
+    /// Address of the first element, past the header whose size the runtime reports.
+    /// </summary>
+    public unsafe static nint ArrayData(nint array) => array + (nint)array_object_header_size();
+
+    /// <summary>
+    /// Instantiates a generic method definition over System.Single through reflection:
+    /// MethodInfo.MakeGenericMethod(typeof(float)) on the method's reflection object.
+    /// </summary>
+    public unsafe static nint MakeGenericSingle(nint method)
+    {
+        nint info = method_get_object(method, 0);
+        nint single = type_get_object(class_get_type(CorlibClass("System", "Single")));
+        nint types = NewArray(CorlibClass("System", "Type"), 1);
+        if (info == 0 || single == 0 || types == 0) return 0;
+        gc_wbarrier_set_field(types, (nint*)ArrayData(types), single);
+        nint generic = Invoke(Method(ClassOf(info), "MakeGenericMethod", 1), info, types);
+        return generic == 0 ? 0 : method_get_from_reflection(generic);
+    }
+
+    public unsafe static bool Bool(nint boxed) => boxed != 0 && *(byte*)object_unbox(boxed) != 0;
+    public unsafe static int Int(nint boxed) => boxed == 0 ? 0 : *(int*)object_unbox(boxed);
+    public unsafe static T Unbox<T>(nint boxed) where T : unmanaged => boxed == 0 ? default : *(T*)object_unbox(boxed);
+
+    public unsafe static nint GetRef(nint obj, nint field)
+    {
+        nint value = 0;
+        if (obj != 0 && field != 0) field_get_value(obj, field, &value);
+        return value;
+    }
+
+    public unsafe static void SetRef(nint obj, nint field, nint value)
+        => gc_wbarrier_set_field(obj, (nint*)(obj + field_get_offset(field)), value);
+
+    public unsafe static void SetField<T>(nint obj, nint field, T value) where T : unmanaged => field_set_value(obj, field, &value);
+
+    public unsafe static T GetField<T>(nint obj, nint field) where T : unmanaged
+    {
+        T value = default;
+        field_get_value(obj, field, &value);
+        return value;
+    }
+
+    public unsafe static nint GetStaticRef(nint field)
+    {
+        nint value = 0;
+        if (field != 0) field_static_get_value(field, &value);
+        return value;
+    }
+
+    public unsafe static void SetStaticRef(nint field, nint value) => field_static_set_value(field, &value);
+    public unsafe static void SetStatic<T>(nint field, T value) where T : unmanaged => field_static_set_value(field, &value);
+
+    /// <summary>
+    /// A pinned GC handle keeps the object alive and in place until Unpin.
+    /// </summary>
+    public unsafe static nuint Pin(nint obj) => gchandle_new(obj, 1);
+    public unsafe static nint Target(nuint handle) => handle == 0 ? 0 : gchandle_get_target(handle);
+    public unsafe static void Unpin(nuint handle) { if (handle != 0) gchandle_free(handle); }
 
     public static bool CallBool(nint method, nint self = 0)
     {

@@ -384,6 +384,7 @@ public static partial class InGameBrowser
         {
             if (!Game.InMenu() || Game.InGame() || Game.Loading()) { Close(); return; }
             DrawCount++; Pump();
+            ReadEvent();
             int sw = Il2.Int(Il2.Invoke(screenW, IntPtr.Zero)), sh = Il2.Int(Il2.Invoke(screenH, IntPtr.Zero));
             // Fitting 1120x740 leaves a margin around the 1100x720 panel. On a 1920x1080 screen,
             // scale = min(1.714, 1.459) = 1.459, left ≈ (1920 - 1605.4)/2 ≈ 157 and top ≈ (1080 -
@@ -483,5 +484,60 @@ public static partial class InGameBrowser
                 if (Button("Cancel join", 955, 555, 120)) { PlayerClient.CancelJoin(); connecting = false; status = "Connection cancelled."; }
             }
         }
+    }
+    /// <summary>
+    /// Copies the current IMGUI event into eventType, the mouse position, keyCode,
+    /// typedCharacter and controlKey; with no current event, eventType is -1.
+    /// </summary>
+    static void ReadEvent()
+    {
+        var current = Il2.Invoke(Il2.Method(eventClass, "get_current", 0), IntPtr.Zero);
+        if (current == IntPtr.Zero) { eventType = -1; return; }
+        nint Get(string name) => Il2.Invoke(Il2.Method(eventClass, name, 0), current);
+        eventType = Il2.Int(Get("get_type"));
+        var position = Il2.Unbox<Point>(Get("get_mousePosition"));
+        mouseX = position.x; mouseY = position.y;
+        keyCode = Il2.Int(Get("get_keyCode"));
+        typedCharacter = Il2.Unbox<char>(Get("get_character"));
+        controlKey = Il2.Bool(Get("get_control"));
+    }
+    /// <summary>
+    /// Draws text in design units through GUI.Label with the browser's label style.
+    /// </summary>
+    static unsafe void Label(string text, float x, float y, float w, float h)
+    {
+        var rect = R(x, y, w, h);
+        Il2.Invoke(labelMethod, IntPtr.Zero, (IntPtr)(&rect), Il2.NewString(text), labelStyle);
+    }
+    /// <summary>
+    /// Fills a screen rectangle with a colour by tinting the white texture, then restores white.
+    /// </summary>
+    static unsafe void Fill(Rect rect, Color color)
+    {
+        var white = new Color(1, 1, 1);
+        Il2.Invoke(setColor, IntPtr.Zero, (IntPtr)(&color));
+        Il2.Invoke(drawTexture, IntPtr.Zero, (IntPtr)(&rect), whiteTexture);
+        Il2.Invoke(setColor, IntPtr.Zero, (IntPtr)(&white));
+    }
+    /// <summary>
+    /// Makes the label style once, as a copy of the skin's label style, and sizes its font to the
+    /// current scale on every pass.
+    /// </summary>
+    static unsafe void Font()
+    {
+        var styleClass = Il2.Class(Il2.Image("UnityEngine.IMGUIModule.dll"), "UnityEngine", "GUIStyle");
+        if (labelStyle == IntPtr.Zero)
+        {
+            var skin = Il2.Invoke(Il2.Method(gui, "get_skin", 0), IntPtr.Zero);
+            var skinLabel = Il2.Invoke(Il2.Method(Il2.ClassOf(skin), "get_label", 0), skin);
+            var style = Il2.New(styleClass);
+            if (!Il2.TryInvoke(Il2.Method(styleClass, ".ctor", 1), style, out _, skinLabel)) throw new InvalidOperationException("GUIStyle: " + Il2.LastError);
+            Il2.Pin(style);
+            byte wrap = 1;
+            Il2.Invoke(Il2.Method(styleClass, "set_wordWrap", 1), style, (IntPtr)(&wrap));
+            labelStyle = style;
+        }
+        int size = Math.Max(10, (int)(18 * scale));
+        Il2.Invoke(Il2.Method(styleClass, "set_fontSize", 1), labelStyle, (IntPtr)(&size));
     }
 }

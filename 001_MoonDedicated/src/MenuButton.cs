@@ -54,4 +54,34 @@ internal static partial class MenuButton
         try { InGameBrowser.Open(); LastError = ""; }
         catch (Exception e) { LastError = e.Message; Log.Error("Could not open in-game server browser: " + e); }
     }
+    /// <summary>
+    /// Runs the menu's own BuildHome, then adds the browser's row to the home rows, pins this menu
+    /// in menuHandle for ShowHome and lays the home out again. A failure leaves the menu as the
+    /// game built it.
+    /// </summary>
+    private static unsafe void BuildHome(IntPtr self, IntPtr method)
+    {
+        originalBuild(self, method);
+        try
+        {
+            if (Il2.Target(menuHandle) != self) { Il2.Unpin(menuHandle); menuHandle = Il2.Pin(self); }
+            byte enabled = 1;
+            var row = Il2.Invoke(homeRow, self, Il2.NewString("Dedicated servers"), actionPointer, (IntPtr)(&enabled));
+            if (Il2.ClassOf(row) != choiceClass) throw new InvalidOperationException("the menu did not add the row: " + Il2.LastError);
+            RowsAdded++;
+            Il2.Invoke(layout, self);
+            LastError = "";
+        }
+        catch (Exception e) { LastError = e.Message; Log.Error("Could not add the dedicated servers row: " + e.Message); }
+    }
+    /// <summary>
+    /// Shows or hides the home rows of the pinned menu, which the browser covers while open.
+    /// </summary>
+    public static unsafe void ShowHome(bool visible)
+    {
+        var menu = Il2.Target(menuHandle);
+        if (menu == IntPtr.Zero) return;
+        Il2.SetField(menu, Il2.Field(Game.KMenu, "homeVisible"), (byte)(visible ? 1 : 0));
+        Il2.Invoke(layout, menu);
+    }
 }

@@ -33,5 +33,40 @@ namespace MoonDedicated
                 Require(Bytes(Il2.GetRef(page, Il2.Field(pageClass, name))).SequenceEqual(expected), name + " pixels changed during save/restore");
             }
         }
-    }
+            /// <summary>
+        /// Builds the chunk, lets the game split it into its page, saves and restores the chunk
+        /// state, and requires the page to come back with the same bytes as the coarse grid.
+        /// </summary>
+        public static void Run()
+        {
+            chunkClass = Game.C("MoonDustChunk");
+            pageClass = Game.C("MoonDustPage");
+            Require(chunkClass != 0 && pageClass != 0, "chunk or page class not found");
+            var chunk = Snapshot();
+            Require(Il2.TryInvoke(Il2.Method(chunkClass, "BuildPages", 0), chunk, out _), "pages could not be built: " + Il2.LastError);
+            var expected = Enumerable.Repeat((byte)255, 129 * 129).ToArray();
+            CheckPage(chunk, expected);
+            Require(Il2.TryInvoke(Il2.Method(chunkClass, "SaveState", 0), chunk, out var state) && state != 0, "state could not be saved: " + Il2.LastError);
+            Require(Il2.TryInvoke(Il2.Method(chunkClass, "RestoreState", 1), chunk, out _, state), "state could not be restored: " + Il2.LastError);
+            CheckPage(chunk, expected);
+            Log.Info("native cleaning checks passed");
+        }
+        internal static nint Array(byte[] bytes)
+        {
+            var array = Il2.NewArray(Il2.CorlibClass("System", "Byte"), bytes.Length);
+            System.Runtime.InteropServices.Marshal.Copy(bytes, 0, Il2.ArrayData(array), bytes.Length);
+            return array;
+        }
+        static unsafe nint First(nint list)
+        {
+            int index = 0;
+            return Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Item", 1), list, (nint)(&index));
+        }
+        internal static byte[] Bytes(nint array)
+        {
+            var bytes = new byte[Il2.ArrayLength(array)];
+            if (bytes.Length > 0) System.Runtime.InteropServices.Marshal.Copy(Il2.ArrayData(array), bytes, 0, bytes.Length);
+            return bytes;
+        }
+}
 }

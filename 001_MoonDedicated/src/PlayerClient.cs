@@ -377,6 +377,7 @@ namespace MoonDedicated
             roster = null; rosterPublished = false; publishedHash = 0;
             leaveFailed = goodbyeSent = goodbyeAck = false;
             requestStarted = Environment.TickCount64;
+            joinDeadline = requestStarted + 60000;
             Game.ResetMembers();
             phase = "waiting-steam";
             Log.Info("join request for " + serverName + " (" + serverId + ")");
@@ -466,5 +467,175 @@ namespace MoonDedicated
                 Game.PublishLobbyState(serverId, false, serverName);
             }
         }
-    }
+    
+        // ---- tick ----
+
+        /// <summary>
+        /// Runs every frame from the Steam Update hook: writes the installed-mods list once, polls
+        /// for join requests while idle, and otherwise walks the join through Steam, the ticket,
+        /// the AuthRequest and the world join, keeps it alive with pings and drives a leave.
+        /// </summary>
+        private unsafe static void Tick()
+        {
+            var now = Environment.TickCount64;
+            tickCount++;
+            if (!modsWritten) { modsWritten = true; Mods.WriteInstalledFile(); }
+            NativeSyncDiagnostics.Tick();
+            if (!active)
+            {
+                if (now >= nextPoll) { nextPoll = now + 500; PollRequest(); }
+                return;
+            }
+            if (now >= nextDiagnostics) { nextDiagnostics = now + 10000; Log.Info("join " + phase + " (" + tickCount + " ticks)"); }
+            if (!interfaces)
+            {
+                if (!Game.SteamReady()) { if (now > joinDeadline) Disconnect("Steam is not running.", false); return; }
+                Steam.User = Game.SteamInterface("SteamAPI_SteamUser_v023");
+                Steam.ClientMessages = Game.SteamInterface("SteamAPI_SteamNetworkingMessages_SteamAPI_v002");
+                selfId = Steam.UserSteamId(Steam.User);
+                if (selfId == 0) { Disconnect("Steam has no signed-in user.", false); return; }
+                interfaces = true; ticketReady = ticketFailed = false;
+                byte* identity = stackalloc byte[Steam.IdentitySize];
+                Steam.MakeIdentity(identity, serverId);
+                uint size = 0;
+                fixed (byte* buffer = ticketBuf) ticket = Steam.GetAuthTicket(Steam.User, buffer, ticketBuf.Length, &size, identity);
+                ticketSize = size; ticketAt = now;
+                if (ticket == 0 || size == 0) { Disconnect("Steam could not create an authentication ticket.", false); return; }
+                phase = "waiting-ticket";
+            }
+            Receive(now);
+            if (!active) return;
+            if (ticketFailed) { Disconnect("Steam could not create an authentication ticket.", false); return; }
+            if (!ticketReady)
+            {
+                if (now - ticketAt > 15000) Disconnect("Steam did not confirm the authentication ticket.", false);
+                return;
+            }
+            if (Leaving) { LeaveTick(now); return; }
+            if (!connected)
+            {
+                // Before admission the request is repeated every 5 s; once the server answers
+                // WaitWorld, pings keep the admitted session alive until the roster arrives.
+                if (now >= nextAuth)
+                {
+                    nextAuth = now + 5000;
+                    if (lastHeard == 0) SendAuth(now); else SendServer(Msg.Ping, null);
+                }
+                if (lastHeard == 0 ? now > joinDeadline : now - lastHeard > Cfg.SessionTimeoutSeconds * 1000L) Disconnect("The server did not answer.", false);
+                return;
+            }
+            if (!joinStarted)
+            {
+                joinStarted = true;
+                var join = New(Game.KJoin);
+                ulong lobby = serverId;
+                if (!TryInvoke(Game.M_JoinCtor, join, out _, (nint)(&lobby)) || !TryInvoke(Game.M_BeginJoin, join, out _)) { Disconnect("The game could not join the world: " + LastError, false); return; }
+                phase = "joining-world";
+            }
+            if (!joinedWorld && Game.InGame()) { joinedWorld = true; phase = "in-world"; Result(true, "Joined " + serverName + "."); }
+            if (now >= nextPing) { nextPing = now + 2000; SendServer(Msg.Ping, null); }
+            if (now - lastHeard > Cfg.SessionTimeoutSeconds * 1000L) Disconnect("The server stopped responding.", false);
+        }
+
+        private static void SendServer(Msg type, byte[] payload) => Steam.Send(Steam.ClientMessages, serverId, Protocol.Frame(type, payload), Protocol.Channel);
+
+        private static void SendAuth(long now)
+        {
+            if (authStarted == 0) authStarted = now;
+            var request = new AuthRequest { Ticket = ticketBuf[..(int)ticketSize], Password = password, Name = SafeName(), GameVersion = Cfg.GameVersion, Mods = Mods.Installed() };
+            SendServer(Msg.AuthRequest, Protocol.Encode(request));
+            phase = "authenticating";
+        }
+
+        /// <summary>
+        /// Hands every protocol message from the chosen server to OnServerMessage; messages from
+        /// anyone else are dropped.
+        /// </summary>
+        private unsafe static void Receive(long now)
+        {
+            var received = stackalloc IntPtr[16];
+            int count;
+            while (active && (count = Steam.MsgReceive(Steam.ClientMessages, Protocol.Channel, received, 16)) > 0)
+            {
+                for (var i = 0; i < count; i++)
+                {
+                    var m = received[i];
+                    try
+                    {
+                        if (active && Steam.IdentityToSteamId((byte*)m + 16) == serverId && Protocol.TryParse(*(byte**)m, *(int*)(m + 8), out var type, out var payload))
+                            OnServerMessage(type, payload, now);
+                    }
+                    finally { Steam.MessageRelease(m); }
+                }
+            }
+        }
+
+        // ---- leave ----
+
+        /// <summary>
+        /// ReturnToMenu and QuitGame land here. Outside a dedicated session, or while the original
+        /// exit itself runs, the original is called at once; otherwise the leave waits for the
+        /// crew's strokes to drain and the server's GoodbyeAck first.
+        /// </summary>
+        private static void RequestLeave(bool quit, nint mi)
+        {
+            if (executingLeave || !active || !connected)
+            {
+                if (active && !executingLeave) Disconnect("You left the server.", true);
+                if (quit) originalQuit(mi); else originalReturnToMenu(mi);
+                return;
+            }
+            quitAfterDrain |= quit;
+            if (Leaving) return;
+            Leaving = true;
+            leaveStarted = Environment.TickCount64;
+            leaveQuietSince = 0;
+            goodbyeSent = goodbyeAck = false;
+            Log.Info("leaving " + serverName + ": draining tool strokes");
+        }
+
+        /// <summary>
+        /// Sends Goodbye once the crew's pending strokes and outbox have stayed empty for 250 ms,
+        /// finishes on GoodbyeAck, and finishes unconfirmed after 10 s.
+        /// </summary>
+        private static void LeaveTick(long now)
+        {
+            var crew = Invoke(Game.M_CrewInstance);
+            int pending = crew == 0 ? 0 : NativeCount(crew, "pendingStrokes") + NativeCount(crew, "outbox");
+            if (pending > 0) leaveQuietSince = 0;
+            else if (leaveQuietSince == 0) leaveQuietSince = now;
+            if (!goodbyeSent && leaveQuietSince != 0 && now - leaveQuietSince >= 250) { goodbyeSent = true; SendServer(Msg.Goodbye, null); }
+            if (goodbyeAck) FinishLeave(false);
+            else if (now - leaveStarted > 10000) FinishLeave(true);
+        }
+
+        /// <summary>
+        /// Ends the dedicated session: the ticket is cancelled, the server session closed and the
+        /// game's lobby state cleared; a session that was in the world returns to the menu.
+        /// </summary>
+        private unsafe static void Disconnect(string message, bool ok)
+        {
+            if (!active) { Result(ok, message); return; }
+            bool inWorld = joinStarted;
+            if (ticket != 0) Steam.CancelAuthTicket(Steam.User, ticket);
+            if (interfaces)
+            {
+                byte* identity = stackalloc byte[Steam.IdentitySize];
+                Steam.MakeIdentity(identity, serverId);
+                Steam.MsgClose(Steam.ClientMessages, identity);
+            }
+            Result(ok, message);
+            Array.Clear(ticketBuf, 0, ticketBuf.Length);
+            active = connected = joinStarted = joinedWorld = interfaces = ticketReady = ticketFailed = false;
+            ticket = 0; password = ""; roster = null; others.Clear(); rosterPublished = false;
+            Leaving = false; quitAfterDrain = false;
+            phase = "idle";
+            Game.ClearLobbyState();
+            if (inWorld && !executingLeave && (Game.InGame() || Game.Loading()))
+            {
+                executingLeave = true;
+                try { originalReturnToMenu(0); } finally { executingLeave = false; }
+            }
+        }
+}
 }

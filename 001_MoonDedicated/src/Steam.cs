@@ -257,4 +257,15 @@ internal static unsafe class Steam
     public const int SendReliable = 40;
     public const int SendUnreliable = 37;
     public const int ControlFlags = 40;
+
+    /// <summary>
+    /// Sends one reliable message to the SteamID on the given channel of the interface; true when
+    /// Steam accepted it.
+    /// </summary>
+    public static bool Send(IntPtr iface, ulong steamId, byte[] frame, int channel)
+    {
+        byte* identity = stackalloc byte[IdentitySize];
+        MakeIdentity(identity, steamId);
+        fixed (byte* data = frame) return MsgSend(iface, identity, data, (uint)frame.Length, SendReliable, channel) == 1;
+    }
 }

@@ -15,6 +15,7 @@ using System.Reflection.PortableExecutable;
 using BepInEx.Preloader.Core.Patching;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using ModuleDefinition = Mono.Cecil.ModuleDefinition;
 
 namespace MoonDedicated;
 

@@ -12,10 +12,21 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
+using BepInEx;
 using BepInEx.Preloader.Core.Patching;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using ModuleDefinition = Mono.Cecil.ModuleDefinition;
+using EventDefinition = Mono.Cecil.EventDefinition;
+using FieldDefinition = Mono.Cecil.FieldDefinition;
+using GenericParameter = Mono.Cecil.GenericParameter;
+using GenericParameterConstraint = Mono.Cecil.GenericParameterConstraint;
+using InterfaceImplementation = Mono.Cecil.InterfaceImplementation;
+using MethodDefinition = Mono.Cecil.MethodDefinition;
+using PropertyDefinition = Mono.Cecil.PropertyDefinition;
+using TypeDefinition = Mono.Cecil.TypeDefinition;
+using TypeReference = Mono.Cecil.TypeReference;
+using TypeSpecification = Mono.Cecil.TypeSpecification;
 
 namespace MoonDedicated;
 
@@ -23,6 +34,25 @@ namespace MoonDedicated;
 public sealed class LoaderCompatibility : BasePatcher
 {
     private static Delegate? classInitializer;
+
+    /// <summary>
+    /// Preloader entry: before the chainloader loads them, every generated interop assembly under
+    /// BepInEx/interop with orphan nested types is repaired; clean ones are left untouched.
+    /// </summary>
+    public override void Initialize()
+    {
+        string interop = Path.Combine(Paths.BepInExRootPath, "interop");
+        if (!Directory.Exists(interop)) { Log.LogWarning("No generated interop assemblies at " + interop); return; }
+        foreach (string path in Directory.GetFiles(interop, "*.dll"))
+        {
+            try
+            {
+                int removed = RepairGeneratedAssembly(path);
+                if (removed > 0) Log.LogInfo("Repaired " + Path.GetFileName(path) + ": removed " + removed + " orphan nested type(s)");
+            }
+            catch (Exception e) { Log.LogError("Could not repair " + Path.GetFileName(path) + ": " + e.Message); }
+        }
+    }
 
     internal static int OrphanCount(string path)
     {
@@ -32,7 +62,7 @@ public sealed class LoaderCompatibility : BasePatcher
         int count = 0;
         foreach (TypeDefinitionHandle handle in reader.TypeDefinitions)
         {
-            TypeDefinition type = reader.GetTypeDefinition(handle);
+            System.Reflection.Metadata.TypeDefinition type = reader.GetTypeDefinition(handle);
             // The low three bits hold visibility: 0 and 1 are top-level and 2 to 7 are nested, so
             // a row with bits 2 goes on to the parent check.
             if (((int)type.Attributes & 7) <= 1) continue;

@@ -35,7 +35,8 @@ Image *rt_image(const char *name) {
 static void kind_of(Type *t) {
     static const struct { const char *n; char k; int size; } v[] = {
         {"System.Void", 'v', 0}, {"System.Int32", 'i', 4}, {"System.UInt32", 'i', 4},
-        {"UnityEngine.TextureFormat", 'i', 4}, {"System.Boolean", 'b', 1}, {"System.Byte", 'b', 1},
+        {"UnityEngine.TextureFormat", 'i', 4}, {"UnityEngine.FilterMode", 'i', 4},
+        {"UnityEngine.TextureWrapMode", 'i', 4}, {"UnityEngine.EventType", 'i', 4}, {"UnityEngine.KeyCode", 'i', 4}, {"System.Boolean", 'b', 1}, {"System.Byte", 'b', 1},
         {"System.Single", 'f', 4}, {"System.UInt64", 'u', 8}, {"System.IntPtr", 'p', 8},
         {"System.Char", 'c', 2}, {"UnityEngine.Rect", 'R', 16}, {"UnityEngine.Color", 'C', 16},
         {"UnityEngine.Vector2", 'V', 8}};
@@ -117,6 +118,7 @@ IR(pp, void *, p, (P, P), (a[0].p, mi))
 IR(pu, void *, p, (uint64_t, P), (a[0].u, mi))
 IR(ppp, void *, p, (P, P, P), (a[0].p, a[1].p, mi))
 IR(ppi, void *, p, (P, int32_t, P), (a[0].p, a[1].i, mi))
+IR(ppppb, void *, p, (P, P, P, uint8_t, P), (a[0].p, a[1].p, a[2].p, a[3].b, mi))
 IR(i, int32_t, i, (P), (mi))
 IR(ip, int32_t, i, (P, P), (a[0].p, mi))
 IR(ippip, int32_t, i, (P, P, int32_t, P, P), (a[0].p, a[1].p, a[2].i, a[3].p, mi))
@@ -133,7 +135,7 @@ IR(Vp, Vec2, V, (P, P), (a[0].p, mi))
 static const struct { const char *s; Inv f; } invokers[] = {
     E(v), E(vp), E(vu), E(vb), E(vi), E(vii), E(vpp), E(vpi), E(vpb), E(vpu), E(vRpp), E(vRp), E(vC),
     E(vpiiiibb), E(vpiiiib), E(vppiii), E(vpbb), E(vppff), E(vppffi), E(b), E(bp), E(bu), E(bi),
-    E(bpp), E(bpi), E(bppp), E(bppi), E(bpppff), E(u), E(p), E(pp), E(pu), E(ppp), E(ppi), E(i),
+    E(bpp), E(bpi), E(bppp), E(bppi), E(bpppff), E(u), E(p), E(pp), E(pu), E(ppp), E(ppi), E(ppppb), E(i),
     E(ip), E(ippip), E(ipppf), E(ipppiii), E(ipipi), E(ipppp), E(ippiii), E(iipi), E(ippp), E(cp), E(Vp)};
 
 Method *rt_m(Class *k, const char *name, void *fp, int isstatic, const char *ret, const char *params) {
@@ -155,7 +157,7 @@ Method *rt_m(Class *k, const char *name, void *fp, int isstatic, const char *ret
     }
     for (size_t i = 0; i < sizeof invokers / sizeof *invokers; i++)
         if (!strcmp(invokers[i].s, m->shape)) m->invoker = (void *)invokers[i].f;
-    if (!m->invoker) { fprintf(stderr, "GameAssembly stand-in: no invoker for %s.%s (%s)\n", k->full, name, m->shape); abort(); }
+    if (!m->invoker) { fprintf(stderr, "GameAssembly stand-in: no invoker for %s.%s (%s)\n", k ? k->full : "?", name, m->shape); abort(); }
     if (k) k->m[k->nm++] = m;
     return m;
 }
@@ -259,7 +261,6 @@ int rt_pending(void) { return pending != NULL; }
 void rt_clear_pending(void) { pending = NULL; }
 
 /* ---------- corlib method bodies ---------- */
-typedef struct { Obj o; void *method_ptr; } Action;
 typedef struct { Obj o; Method *method; } RMI;
 typedef struct { Obj o; Type *type; } TypeObj;
 
@@ -277,7 +278,6 @@ HOOKABLE(void *, RuntimeMethodInfo_MakeGenericMethod, (void *self, void *types, 
     if (!m || !m->ginst || !t || t->type != m->garg) { rt_throw(c_exception, "MakeGenericMethod: no such instantiation"); return NULL; }
     return il2cpp_method_get_object(m->ginst, NULL);
 }
-typedef struct { Obj o; int32_t frames; uint8_t faulted; } Task;
 HOOKABLE(uint8_t, Task_get_IsCompleted, (void *self, void *mi), (self, mi)) { return ((Task *)self)->frames <= 0; }
 HOOKABLE(uint8_t, Task_get_IsFaulted, (void *self, void *mi), (self, mi)) { return ((Task *)self)->faulted; }
 HOOKABLE(void, List_Add, (void *self, void *o, void *mi), (self, o, mi)) { rt_list_add(self, o); }

@@ -21,6 +21,8 @@ typedef struct List { Obj o; Obj **items; int32_t count, cap; } List;
 typedef struct { float x, y, w, h; } Rect;
 typedef struct { float r, g, b, a; } Color;
 typedef struct { float x, y; } Vec2;
+typedef struct Action { Obj o; void *method_ptr; } Action;
+typedef struct Task { Obj o; int32_t frames; uint8_t faulted; } Task;
 
 /* kind letters: v void, p pointer (reference or IntPtr), i int32, b 1-byte, u uint64, f float,
    c char16, R Rect, C Color, V Vector2 */
@@ -39,7 +41,7 @@ struct Field { const char *name; Type *type; int offset; int flags; Class *klass
 
 extern Image *img_corlib, *img_core, *img_imgui, *img_game, *img_steam;
 extern Class *c_object, *c_string, *c_int32, *c_bool, *c_byte, *c_char, *c_single, *c_uint64,
-    *c_intptr, *c_type, *c_exception, *c_nre, *c_action, *c_rmi, *c_task, *c_list, *c_vec2;
+    *c_intptr, *c_type, *c_exception, *c_nre, *c_action, *c_rmi, *c_task, *c_list, *c_vec2, *c_uint32;
 extern Method *m_action_invoke;
 
 Image *rt_image(const char *name);
@@ -60,6 +62,7 @@ int rt_pending(void);
 void rt_clear_pending(void);
 Obj *rt_box(Class *k, const void *val, int size);
 void rt_game_register(void);
+Obj *il2cpp_runtime_invoke(Method *m, void *obj, void **params, Obj **exc);
 
 /* runtime method bodies the game calls through their entries */
 void System_Action_Invoke(void *self, void *mi);

@@ -26,16 +26,19 @@ typedef struct { Obj o; Str *label; Action *action; uint8_t enabled; } Choice;
 typedef struct { Obj o; Obj *bound; } Mask;
 typedef struct { Obj o; float v[19]; } Stroke;
 
-static struct {
+typedef struct {
     uint64_t lobby, hostId;
     uint8_t isHost, shiftStarted, busy, statusIsError;
     int32_t privacy;
     Str *crewName, *status;
     List *members;
     Action *lobbyChanged;
-} lobby_s;
-static struct { Str *gameScene; } session_s;
-static struct { int32_t steps; } joonas_s;
+} LobbyStatics;
+typedef struct { Str *gameScene; } SessionStatics;
+typedef struct { int32_t steps; } JoonasStatics;
+static LobbyStatics lobby_s;
+static SessionStatics session_s;
+static JoonasStatics joonas_s;
 
 static Class *k_steam, *k_member, *k_crew, *k_world, *k_chunk, *k_page, *k_menu, *k_choice,
     *k_walker, *k_joonas, *k_mask, *k_prints, *k_canister, *k_stroke, *k_plain;
@@ -164,13 +167,7 @@ HOOKABLE(uint8_t, MoonLobby_IsMember, (uint64_t id, void *mi), (id, mi)) {
 }
 HOOKABLE(uint8_t, MoonLobby_InSteamLobby, (uint64_t id, void *mi), (id, mi)) { return lobby_s.lobby && MoonLobby_IsMember(id, NULL); }
 HOOKABLE(uint8_t, MoonLobby_CanExchangeWith, (uint64_t id, void *mi), (id, mi)) { return MoonLobby_IsMember(id, NULL); }
-HOOKABLE(void, MoonLobby_RefreshMembers, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_RefreshMembersNow, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_RefreshLobby, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_UpdatePresence, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_ShareLook, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_InviteFriends, (void *mi), (mi)) {}
-HOOKABLE(void, MoonLobby_PublishRemovals, (void *mi), (mi)) {}
+NOP0(MoonLobby_RefreshMembers) NOP0(MoonLobby_RefreshMembersNow) NOP0(MoonLobby_RefreshLobby) NOP0(MoonLobby_UpdatePresence) NOP0(MoonLobby_ShareLook) NOP0(MoonLobby_InviteFriends) NOP0(MoonLobby_PublishRemovals)
 HOOKABLE(void, MoonLobby_Leave, (void *mi), (mi)) {
     if (lobby_s.members) lobby_s.members->count = 0;
     lobby_s.lobby = lobby_s.hostId = 0;
@@ -189,7 +186,7 @@ HOOKABLE(void *, MoonLobby_GetAvatar, (uint64_t id, void *mi), (id, mi)) { retur
 
 /* ---------- MoonCrew / MoonJoin / MoonNewHire ---------- */
 HOOKABLE(void *, MoonCrew_get_Instance, (void *mi), (mi)) { return G.crew; }
-HOOKABLE(void, MoonCrew_SendPose, (void *self, void *mi), (self, mi)) {}
+NOP1(MoonCrew_SendPose)
 HOOKABLE(void, MoonCrew_FlushStroke, (void *self, void *mi), (self, mi)) {
     Crew *c = self;
     for (int i = 0; i < c->pendingStrokes->count; i++) rt_list_add(c->outbox, c->pendingStrokes->items[i]);
@@ -203,7 +200,7 @@ HOOKABLE(void, MoonCrew_OnStroke, (void *self, void *stroke, void *mi), (self, s
     memcpy(s->v, stroke, sizeof s->v);
     rt_list_add(((Crew *)self)->pendingStrokes, s);
 }
-HOOKABLE(void, MoonCrew_DropMissing, (void *self, void *mi), (self, mi)) {}
+NOP1(MoonCrew_DropMissing)
 HOOKABLE(void, MoonJoin_ctor, (void *self, uint64_t id, void *mi), (self, id, mi)) { ((Join *)self)->lobbyId = id; }
 HOOKABLE(void, MoonJoin_Begin, (void *self, void *mi), (self, mi)) { if (G.state == ST_MENU) begin_load(1); }
 HOOKABLE(uint8_t, MoonNewHire_get_Active, (void *mi), (mi)) { return G.newhire; }
@@ -356,20 +353,15 @@ HOOKABLE(void, MoonMainMenu_BuildHome, (void *self, void *mi), (self, mi)) {
     MoonMainMenu_LayoutHome(m, NULL);
 }
 HOOKABLE(void, MoonMainMenu_OnEnable, (void *self, void *mi), (self, mi)) { MoonMainMenu_BuildHome(self, NULL); }
-HOOKABLE(void, MoonMainMenu_Update, (void *self, void *mi), (self, mi)) {}
-HOOKABLE(void, MoonMainMenu_OnDestroy, (void *self, void *mi), (self, mi)) {}
+NOP1(MoonMainMenu_Update) NOP1(MoonMainMenu_OnDestroy)
 
 /* ---------- small behaviours ---------- */
-HOOKABLE(void, MoonIntro_Launch, (void *mi), (mi)) {}
-HOOKABLE(void, MoonWalker_Update, (void *self, void *mi), (self, mi)) {}
-HOOKABLE(void, MoonWalker_FixedUpdate, (void *self, void *mi), (self, mi)) {}
-HOOKABLE(void, MoonWalker_LateUpdate, (void *self, void *mi), (self, mi)) {}
+NOP0(MoonIntro_Launch) NOP1(MoonWalker_Update) NOP1(MoonWalker_FixedUpdate) NOP1(MoonWalker_LateUpdate)
 HOOKABLE(void, MoonJoonas_Update, (void *self, void *mi), (self, mi)) { joonas_s.steps++; }
 HOOKABLE(void, MoonCleanMask_Bind, (void *self, void *w, void *mi), (self, w, mi)) { ((Mask *)self)->bound = w; }
 HOOKABLE(void, MoonCleanMask_Upload3, (void *self, void *pages, float t, float d, void *mi), (self, pages, t, d, mi)) {}
 HOOKABLE(void, MoonCleanMask_Upload4, (void *self, void *pages, float t, float d, int32_t b, void *mi), (self, pages, t, d, b, mi)) {}
-HOOKABLE(void, MoonDustPrints_LateUpdate, (void *self, void *mi), (self, mi)) {}
-HOOKABLE(void, MoonCanisterStreaming_LateUpdate, (void *self, void *mi), (self, mi)) {}
+NOP1(MoonDustPrints_LateUpdate) NOP1(MoonCanisterStreaming_LateUpdate)
 
 /* ---------- engine frame ---------- */
 static void arrive(void) {
@@ -489,35 +481,35 @@ void rt_game_register(void) {
     unity_register();
     Class *k;
     k = k_steam = gk("MoonSteam", 16);
-    I(k, "Start", MoonSteam_Start, TV, ""); I(k, "Update", MoonSteam_Update, TV, ""); I(k, "OnDestroy", MoonSteam_OnDestroy, TV, "");
-    S(k, "get_Initialized", MoonSteam_get_Initialized, TB, ""); S(k, "set_Initialized", MoonSteam_set_Initialized, TV, TB);
-    S(k, "get_SteamId", MoonSteam_get_SteamId, TU, ""); S(k, "set_SteamId", MoonSteam_set_SteamId, TV, TU);
-    S(k, "get_PersonaName", MoonSteam_get_PersonaName, TS, ""); S(k, "set_PersonaName", MoonSteam_set_PersonaName, TV, TS);
+    II(k, MoonSteam, Start, TV, ""); II(k, MoonSteam, Update, TV, ""); II(k, MoonSteam, OnDestroy, TV, "");
+    SS(k, MoonSteam, get_Initialized, TB, ""); SS(k, MoonSteam, set_Initialized, TV, TB);
+    SS(k, MoonSteam, get_SteamId, TU, ""); SS(k, MoonSteam, set_SteamId, TV, TU);
+    SS(k, MoonSteam, get_PersonaName, TS, ""); SS(k, MoonSteam, set_PersonaName, TV, TS);
 
     k = gk("MoonSession", 16);
     k->statics = &session_s;
-    S(k, "get_InMenu", MoonSession_get_InMenu, TB, ""); S(k, "get_InGame", MoonSession_get_InGame, TB, "");
-    S(k, "StartShift", MoonSession_StartShift, TV, ""); S(k, "LoadSelectedSlot", MoonSession_LoadSelectedSlot, TV, "");
-    S(k, "QuitGame", MoonSession_QuitGame, TV, ""); S(k, "ReturnToMenu", MoonSession_ReturnToMenu, TV, "");
-    rt_f(k, "gameScene", TS, offsetof(__typeof__(session_s), gameScene), 1);
+    SS(k, MoonSession, get_InMenu, TB, ""); SS(k, MoonSession, get_InGame, TB, "");
+    SS(k, MoonSession, StartShift, TV, ""); SS(k, MoonSession, LoadSelectedSlot, TV, "");
+    SS(k, MoonSession, QuitGame, TV, ""); SS(k, MoonSession, ReturnToMenu, TV, "");
+    rt_f(k, "gameScene", TS, offsetof(SessionStatics, gameScene), 1);
     k = gk("MoonLoading", 16);
-    S(k, "get_IsLoading", MoonLoading_get_IsLoading, TB, "");
+    SS(k, MoonLoading, get_IsLoading, TB, "");
 
     k = gk("MoonLobby", 16);
     k->statics = &lobby_s;
-    S(k, "get_InLobby", MoonLobby_get_InLobby, TB, ""); S(k, "get_IsHost", MoonLobby_get_IsHost, TB, "");
-    S(k, "get_ShiftStarted", MoonLobby_get_ShiftStarted, TB, ""); S(k, "get_Busy", MoonLobby_get_Busy, TB, "");
-    S(k, "get_LobbyId", MoonLobby_get_LobbyId, TU, ""); S(k, "get_HostId", MoonLobby_get_HostId, TU, "");
-    S(k, "IsMember", MoonLobby_IsMember, TB, TU); S(k, "InSteamLobby", MoonLobby_InSteamLobby, TB, TU);
-    S(k, "CanExchangeWith", MoonLobby_CanExchangeWith, TB, TU);
-    S(k, "RefreshMembers", MoonLobby_RefreshMembers, TV, ""); S(k, "RefreshMembersNow", MoonLobby_RefreshMembersNow, TV, "");
-    S(k, "RefreshLobby", MoonLobby_RefreshLobby, TV, ""); S(k, "UpdatePresence", MoonLobby_UpdatePresence, TV, "");
-    S(k, "ShareLook", MoonLobby_ShareLook, TV, ""); S(k, "InviteFriends", MoonLobby_InviteFriends, TV, "");
-    S(k, "PublishRemovals", MoonLobby_PublishRemovals, TV, ""); S(k, "Leave", MoonLobby_Leave, TV, "");
-    S(k, "CreateLobby", MoonLobby_CreateLobby, TV, TI "," TI); S(k, "SetPrivacy", MoonLobby_SetPrivacy, TV, TI);
-    S(k, "SetJoinable", MoonLobby_SetJoinable, TV, TB); S(k, "StartShift", MoonLobby_StartShift, TV, "");
-    S(k, "GetAvatar", MoonLobby_GetAvatar, "UnityEngine.Texture2D", TU);
-#define LF(n, t, m) rt_f(k, n, t, offsetof(__typeof__(lobby_s), m), 1)
+    SS(k, MoonLobby, get_InLobby, TB, ""); SS(k, MoonLobby, get_IsHost, TB, "");
+    SS(k, MoonLobby, get_ShiftStarted, TB, ""); SS(k, MoonLobby, get_Busy, TB, "");
+    SS(k, MoonLobby, get_LobbyId, TU, ""); SS(k, MoonLobby, get_HostId, TU, "");
+    SS(k, MoonLobby, IsMember, TB, TU); SS(k, MoonLobby, InSteamLobby, TB, TU);
+    SS(k, MoonLobby, CanExchangeWith, TB, TU);
+    SS(k, MoonLobby, RefreshMembers, TV, ""); SS(k, MoonLobby, RefreshMembersNow, TV, "");
+    SS(k, MoonLobby, RefreshLobby, TV, ""); SS(k, MoonLobby, UpdatePresence, TV, "");
+    SS(k, MoonLobby, ShareLook, TV, ""); SS(k, MoonLobby, InviteFriends, TV, "");
+    SS(k, MoonLobby, PublishRemovals, TV, ""); SS(k, MoonLobby, Leave, TV, "");
+    SS(k, MoonLobby, CreateLobby, TV, TI "," TI); SS(k, MoonLobby, SetPrivacy, TV, TI);
+    SS(k, MoonLobby, SetJoinable, TV, TB); SS(k, MoonLobby, StartShift, TV, "");
+    SS(k, MoonLobby, GetAvatar, "UnityEngine.Texture2D", TU);
+#define LF(n, t, m) rt_f(k, n, t, offsetof(LobbyStatics, m), 1)
     LF("lobby", TU, lobby); LF("<HostId>k__BackingField", TU, hostId); LF("<IsHost>k__BackingField", TB, isHost);
     LF("<ShiftStarted>k__BackingField", TB, shiftStarted); LF("<Busy>k__BackingField", TB, busy);
     LF("<StatusIsError>k__BackingField", TB, statusIsError); LF("<CurrentPrivacy>k__BackingField", TI, privacy);
@@ -530,72 +522,72 @@ void rt_game_register(void) {
     rt_f(k, "host", TB, offsetof(Member, host), 0); rt_f(k, "local", TB, offsetof(Member, local), 0);
 
     k = k_crew = gk("MoonCrew", sizeof(Crew));
-    S(k, "get_Instance", MoonCrew_get_Instance, "MoonCleaners.MoonCrew", "");
-    I(k, "SendPose", MoonCrew_SendPose, TV, ""); I(k, "FlushStroke", MoonCrew_FlushStroke, TV, "");
-    I(k, "OnStroke", MoonCrew_OnStroke, TV, TP); I(k, "DropMissing", MoonCrew_DropMissing, TV, "");
+    SS(k, MoonCrew, get_Instance, "MoonCleaners.MoonCrew", "");
+    II(k, MoonCrew, SendPose, TV, ""); II(k, MoonCrew, FlushStroke, TV, "");
+    II(k, MoonCrew, OnStroke, TV, TP); II(k, MoonCrew, DropMissing, TV, "");
     rt_f(k, "bound", "MoonCleaners.MoonWorld", offsetof(Crew, bound), 0);
     rt_f(k, "pendingStrokes", "System.Collections.Generic.List`1", offsetof(Crew, pendingStrokes), 0);
     rt_f(k, "outbox", "System.Collections.Generic.List`1", offsetof(Crew, outbox), 0);
     k = gk("MoonJoin", sizeof(Join));
-    I(k, ".ctor", MoonJoin_ctor, TV, TU); I(k, "Begin", MoonJoin_Begin, TV, "");
+    I(k, ".ctor", MoonJoin_ctor, TV, TU); II(k, MoonJoin, Begin, TV, "");
     k = gk("MoonNewHire", 16);
-    S(k, "get_Active", MoonNewHire_get_Active, TB, ""); S(k, "Dismiss", MoonNewHire_Dismiss, TV, "");
-    S(k, "Show", MoonNewHire_Show, TB, TO "," TO);
+    SS(k, MoonNewHire, get_Active, TB, ""); SS(k, MoonNewHire, Dismiss, TV, "");
+    SS(k, MoonNewHire, Show, TB, TO "," TO);
 
     k = k_world = gk("MoonWorld", sizeof(World));
-    S(k, "get_Current", MoonWorld_get_Current, "MoonCleaners.MoonWorld", "");
-    I(k, "Update", MoonWorld_Update, TV, "");
-    I(k, "RestoreRenderingBindings", MoonWorld_RestoreRenderingBindings, TB, "");
-    I(k, "SaveProgress", MoonWorld_SaveProgress, "System.Threading.Tasks.Task", "");
-    I(k, "Joins", MoonWorld_Joins, TB, TO "," TO);
-    S(k, "JoinsStraight", MoonWorld_JoinsStraight, TB, TO "," TO "," TO "," TF "," TF);
-    I(k, "CleanDownTo", MoonWorld_CleanDownTo, TI, "MoonCleaners.MoonDustChunk," TI ",System.Byte[]");
-    I(k, "PolishDust", MoonWorld_PolishDust, TI, "MoonCleaners.MoonDustChunk," TO "," TF);
-    I(k, "CompletePendingToolStrokes", MoonWorld_CompletePendingToolStrokes, TV, "");
+    SS(k, MoonWorld, get_Current, "MoonCleaners.MoonWorld", "");
+    II(k, MoonWorld, Update, TV, "");
+    II(k, MoonWorld, RestoreRenderingBindings, TB, "");
+    II(k, MoonWorld, SaveProgress, "System.Threading.Tasks.Task", "");
+    II(k, MoonWorld, Joins, TB, TO "," TO);
+    SS(k, MoonWorld, JoinsStraight, TB, TO "," TO "," TO "," TF "," TF);
+    II(k, MoonWorld, CleanDownTo, TI, "MoonCleaners.MoonDustChunk," TI ",System.Byte[]");
+    II(k, MoonWorld, PolishDust, TI, "MoonCleaners.MoonDustChunk," TO "," TF);
+    II(k, MoonWorld, CompletePendingToolStrokes, TV, "");
     rt_f(k, "progress", TI, offsetof(World, progress), 0);
     rt_f(k, "regions", "System.Collections.Generic.List`1", offsetof(World, regions), 0);
     rt_f(k, "dustChunk", "MoonCleaners.MoonDustChunk", offsetof(World, dustChunk), 0);
     k = k_chunk = gk("MoonDustChunk", sizeof(Chunk));
-    I(k, ".ctor", MoonDustChunk_ctor, TV, ""); I(k, "BuildPages", MoonDustChunk_BuildPages, TV, "");
-    I(k, "SaveState", MoonDustChunk_SaveState, "System.Byte[]", ""); I(k, "RestoreState", MoonDustChunk_RestoreState, TV, "System.Byte[]");
+    I(k, ".ctor", MoonDustChunk_ctor, TV, ""); II(k, MoonDustChunk, BuildPages, TV, "");
+    II(k, MoonDustChunk, SaveState, "System.Byte[]", ""); II(k, MoonDustChunk, RestoreState, TV, "System.Byte[]");
     rt_f(k, "coarse", "System.Byte[]", offsetof(Chunk, coarse), 0);
     rt_f(k, "refined", "System.Int32[]", offsetof(Chunk, refined), 0);
     rt_f(k, "pages", "System.Collections.Generic.List`1", offsetof(Chunk, pages), 0);
     k = k_page = gk("MoonDustPage", sizeof(Page));
     rt_f(k, "data", "System.Byte[]", offsetof(Page, data), 0); rt_f(k, "raw", "System.Byte[]", offsetof(Page, raw), 0);
     k = gk("MoonSaveSlots", 16);
-    S(k, "IsSigned", MoonSaveSlots_IsSigned, TB, TI);
-    S(k, "get_Selected", MoonSaveSlots_get_Selected, TI, ""); S(k, "set_Selected", MoonSaveSlots_set_Selected, TV, TI);
+    SS(k, MoonSaveSlots, IsSigned, TB, TI);
+    SS(k, MoonSaveSlots, get_Selected, TI, ""); SS(k, MoonSaveSlots, set_Selected, TV, TI);
 
     Class *kit = gk("MoonSimpleKit", 16);
     k = k_choice = rt_nested(kit, "Choice", sizeof(Choice));
     rt_f(k, "label", TS, offsetof(Choice, label), 0); rt_f(k, "action", "System.Action", offsetof(Choice, action), 0);
     rt_f(k, "enabled", TB, offsetof(Choice, enabled), 0);
     k = k_menu = gk("MoonMainMenu", sizeof(Menu));
-    I(k, "OnEnable", MoonMainMenu_OnEnable, TV, ""); I(k, "Update", MoonMainMenu_Update, TV, "");
-    I(k, "BuildHome", MoonMainMenu_BuildHome, TV, ""); I(k, "LayoutHome", MoonMainMenu_LayoutHome, TV, "");
-    I(k, "OnDestroy", MoonMainMenu_OnDestroy, TV, "");
-    I(k, "HomeRow", MoonMainMenu_HomeRow, "MoonCleaners.MoonSimpleKit.Choice", TS ",System.Action," TB);
+    II(k, MoonMainMenu, OnEnable, TV, ""); II(k, MoonMainMenu, Update, TV, "");
+    II(k, MoonMainMenu, BuildHome, TV, ""); II(k, MoonMainMenu, LayoutHome, TV, "");
+    II(k, MoonMainMenu, OnDestroy, TV, "");
+    II(k, MoonMainMenu, HomeRow, "MoonCleaners.MoonSimpleKit.Choice", TS ",System.Action," TB);
     rt_f(k, "homeRows", "System.Collections.Generic.List`1", offsetof(Menu, homeRows), 0);
     rt_f(k, "homeVisible", TB, offsetof(Menu, homeVisible), 0);
 
     k = gk("MoonIntro", 16);
-    S(k, "Launch", MoonIntro_Launch, TV, "");
+    SS(k, MoonIntro, Launch, TV, "");
     k = k_walker = gk("MoonWalker", 16);
-    I(k, "Update", MoonWalker_Update, TV, ""); I(k, "FixedUpdate", MoonWalker_FixedUpdate, TV, "");
-    I(k, "LateUpdate", MoonWalker_LateUpdate, TV, "");
+    II(k, MoonWalker, Update, TV, ""); II(k, MoonWalker, FixedUpdate, TV, "");
+    II(k, MoonWalker, LateUpdate, TV, "");
     k = k_joonas = gk("MoonJoonas", 16);
     k->statics = &joonas_s;
-    I(k, "Update", MoonJoonas_Update, TV, "");
-    rt_f(k, "steps", TI, offsetof(__typeof__(joonas_s), steps), 1);
+    II(k, MoonJoonas, Update, TV, "");
+    rt_f(k, "steps", TI, offsetof(JoonasStatics, steps), 1);
     k = k_mask = gk("MoonCleanMask", sizeof(Mask));
-    I(k, "Bind", MoonCleanMask_Bind, TV, TO);
+    II(k, MoonCleanMask, Bind, TV, TO);
     I(k, "UploadVisualSnapshot", MoonCleanMask_Upload3, TV, TO "," TF "," TF);
     I(k, "UploadVisualSnapshot", MoonCleanMask_Upload4, TV, TO "," TF "," TF "," TI);
     k = k_prints = gk("MoonDustPrints", 16);
-    I(k, "LateUpdate", MoonDustPrints_LateUpdate, TV, "");
+    II(k, MoonDustPrints, LateUpdate, TV, "");
     k = k_canister = gk("MoonCanisterStreaming", 16);
-    I(k, "LateUpdate", MoonCanisterStreaming_LateUpdate, TV, "");
+    II(k, MoonCanisterStreaming, LateUpdate, TV, "");
     k_stroke = rt_class(NULL, "MoonCleaners", "ToolStroke", c_object, sizeof(Stroke));
     k_plain = c_object;
 }

@@ -17,6 +17,10 @@
 #define TO "System.Object"
 #define S(k, n, f, r, p) rt_m(k, n, (void *)(f), 1, r, p)
 #define I(k, n, f, r, p) rt_m(k, n, (void *)(f), 0, r, p)
+#define SS(k, c, n, r, p) S(k, #n, c##_##n, r, p)
+#define II(k, c, n, r, p) I(k, #n, c##_##n, r, p)
+#define NOP0(N) HOOKABLE(void, N, (void *mi), (mi)) {}
+#define NOP1(N) HOOKABLE(void, N, (void *self, void *mi), (self, mi)) {}
 /* a Steam stand-in export, resolved once on first use */
 #define STEAM(var, name) static void *var; if (!var) var = steam_sym(name)
 

@@ -255,7 +255,7 @@ void rt_list_add(List *l, void *o) {
 
 /* ---------- exceptions ---------- */
 typedef struct { Obj o; Str *message; const char *where; } Exc;
-static __thread Obj *pending;
+static _Thread_local Obj *pending;
 void rt_throw(Class *k, const char *msg) { Exc *e = (Exc *)rt_new(k ? k : c_exception); e->message = rt_str(msg); pending = &e->o; }
 int rt_pending(void) { return pending != NULL; }
 void rt_clear_pending(void) { pending = NULL; }

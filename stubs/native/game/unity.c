@@ -118,7 +118,11 @@ static FILE *label_file(void) {
 }
 void label_log(const char *what, const char *text) {
     FILE *f = label_file();
-    if (f) { fprintf(f, "%d\t%s\t%s\n", frame_no, what, text); fflush(f); }
+    if (!f) return;
+    fprintf(f, "%d\t%s\t", frame_no, what);
+    for (const char *t = text; *t; t++) fputc(*t == '\n' || *t == '\r' || *t == '\t' ? ' ' : *t, f);
+    fputc('\n', f);
+    fflush(f);
 }
 HOOKABLE(void, GUI_Label, (Rect r, void *text, void *style, void *mi), (r, text, style, mi)) {
     char where[128], *t = rt_utf8(text);
@@ -209,21 +213,21 @@ HOOKABLE(int32_t, SNM_Info, (void *id, void *info, void *st, void *mi), (id, inf
 void unity_register(void) {
     Class *uobj = rt_class(img_core, "UnityEngine", "Object", c_object, sizeof(UObject)), *k;
     k = rt_class(img_core, "UnityEngine", "Application", c_object, 16);
-    S(k, "get_version", Application_get_version, TS, "");
-    S(k, "get_persistentDataPath", Application_get_persistentDataPath, TS, "");
-    S(k, "set_targetFrameRate", Application_set_targetFrameRate, TV, TI);
-    S(k, "get_targetFrameRate", Application_get_targetFrameRate, TI, "");
-    S(k, "Quit", Application_Quit, TV, "");
+    SS(k, Application, get_version, TS, "");
+    SS(k, Application, get_persistentDataPath, TS, "");
+    SS(k, Application, set_targetFrameRate, TV, TI);
+    SS(k, Application, get_targetFrameRate, TI, "");
+    SS(k, Application, Quit, TV, "");
     k = rt_class(img_core, "UnityEngine", "QualitySettings", c_object, 16);
-    S(k, "set_vSyncCount", QualitySettings_set_vSyncCount, TV, TI);
-    S(k, "get_vSyncCount", QualitySettings_get_vSyncCount, TI, "");
-    I(uobj, "set_name", UObject_set_name, TV, TS);
-    I(uobj, "get_name", UObject_get_name, TS, "");
+    SS(k, QualitySettings, set_vSyncCount, TV, TI);
+    SS(k, QualitySettings, get_vSyncCount, TI, "");
+    II(uobj, UObject, set_name, TV, TS);
+    II(uobj, UObject, get_name, TS, "");
     Class *tex = rt_class(img_core, "UnityEngine", "Texture", uobj, sizeof(Texture));
-    I(tex, "set_filterMode", Texture_set_filterMode, TV, "UnityEngine.FilterMode");
-    I(tex, "set_wrapMode", Texture_set_wrapMode, TV, "UnityEngine.TextureWrapMode");
+    II(tex, Texture, set_filterMode, TV, "UnityEngine.FilterMode");
+    II(tex, Texture, set_wrapMode, TV, "UnityEngine.TextureWrapMode");
     k_tex2d = rt_class(img_core, "UnityEngine", "Texture2D", tex, sizeof(Texture));
-    S(k_tex2d, "get_whiteTexture", Texture2D_get_whiteTexture, "UnityEngine.Texture2D", "");
+    SS(k_tex2d, Texture2D, get_whiteTexture, "UnityEngine.Texture2D", "");
     white = rt_new(k_tex2d);
     k = k_texarr = rt_class(img_core, "UnityEngine", "Texture2DArray", tex, sizeof(TexArray));
     I(k, ".ctor", Texture2DArray_ctor6, TV, TI "," TI "," TI ",UnityEngine.TextureFormat," TB "," TB);
@@ -232,37 +236,37 @@ void unity_register(void) {
     Method *inst = I(k, "SetPixelData", Texture2DArray_SetPixelData_Single, TV, "System.Single[]," TI "," TI "," TI);
     k->nm--; /* the instantiation is reachable only through MakeGenericMethod */
     def->garg = c_single->type; def->ginst = inst; inst->gdef = def;
-    I(k, "Apply", Texture2DArray_Apply, TV, TB "," TB);
+    II(k, Texture2DArray, Apply, TV, TB "," TB);
     k = rt_class(img_core, "UnityEngine", "Screen", c_object, 16);
-    S(k, "get_width", Screen_get_width, TI, "");
-    S(k, "get_height", Screen_get_height, TI, "");
+    SS(k, Screen, get_width, TI, "");
+    SS(k, Screen, get_height, TI, "");
 
     k = rt_class(img_imgui, "UnityEngine", "GUI", c_object, 16);
-    S(k, "Label", GUI_Label, TV, "UnityEngine.Rect," TS ",UnityEngine.GUIStyle");
-    S(k, "DrawTexture", GUI_DrawTexture, TV, "UnityEngine.Rect,UnityEngine.Texture");
-    S(k, "set_color", GUI_set_color, TV, "UnityEngine.Color");
-    S(k, "get_skin", GUI_get_skin, "UnityEngine.GUISkin", "");
+    SS(k, GUI, Label, TV, "UnityEngine.Rect," TS ",UnityEngine.GUIStyle");
+    SS(k, GUI, DrawTexture, TV, "UnityEngine.Rect,UnityEngine.Texture");
+    SS(k, GUI, set_color, TV, "UnityEngine.Color");
+    SS(k, GUI, get_skin, "UnityEngine.GUISkin", "");
     k_skin = rt_class(img_imgui, "UnityEngine", "GUISkin", c_object, sizeof(Skin));
-    I(k_skin, "get_label", GUISkin_get_label, "UnityEngine.GUIStyle", "");
+    II(k_skin, GUISkin, get_label, "UnityEngine.GUIStyle", "");
     k_style = rt_class(img_imgui, "UnityEngine", "GUIStyle", c_object, sizeof(Style));
     I(k_style, ".ctor", GUIStyle_ctor, TV, "UnityEngine.GUIStyle");
-    I(k_style, "set_fontSize", GUIStyle_set_fontSize, TV, TI);
-    I(k_style, "set_wordWrap", GUIStyle_set_wordWrap, TV, TB);
+    II(k_style, GUIStyle, set_fontSize, TV, TI);
+    II(k_style, GUIStyle, set_wordWrap, TV, TB);
     skin = (Skin *)rt_new(k_skin);
     skin->label = (Style *)rt_new(k_style);
     skin->label->fontSize = 14;
     k = k_event = rt_class(img_imgui, "UnityEngine", "Event", c_object, sizeof(Event));
-    S(k, "get_current", Event_get_current, "UnityEngine.Event", "");
-    I(k, "get_type", Event_get_type, "UnityEngine.EventType", "");
-    I(k, "get_mousePosition", Event_get_mousePosition, "UnityEngine.Vector2", "");
-    I(k, "get_keyCode", Event_get_keyCode, "UnityEngine.KeyCode", "");
-    I(k, "get_character", Event_get_character, "System.Char", "");
-    I(k, "get_control", Event_get_control, TB, "");
-    I(k, "Use", Event_Use, TV, "");
+    SS(k, Event, get_current, "UnityEngine.Event", "");
+    II(k, Event, get_type, "UnityEngine.EventType", "");
+    II(k, Event, get_mousePosition, "UnityEngine.Vector2", "");
+    II(k, Event, get_keyCode, "UnityEngine.KeyCode", "");
+    II(k, Event, get_character, "System.Char", "");
+    II(k, Event, get_control, TB, "");
+    II(k, Event, Use, TV, "");
     event = (Event *)rt_new(k_event);
     event->type = -1;
     k = rt_class(img_imgui, "UnityEngine", "GUIUtility", c_object, 16);
-    S(k, "get_systemCopyBuffer", GUIUtility_get_systemCopyBuffer, TS, "");
+    SS(k, GUIUtility, get_systemCopyBuffer, TS, "");
 
     k = rt_class(img_steam, "Steamworks", "NativeMethods", c_object, 16);
 #define NMS(N, F, R, PS) S(k, "ISteamNetworkingMessages_" #N, F, R, PS)

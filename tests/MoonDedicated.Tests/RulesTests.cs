@@ -87,12 +87,16 @@ public class ConfigAndModTests
         foreach (var (k, v) in vars) Environment.SetEnvironmentVariable(k, v);
         try { Cfg.Load(root); }
         finally { foreach (var k in vars.Keys) Environment.SetEnvironmentVariable(k, null); }
-        Assert.Equal(Role.Server, Cfg.Role);
         Assert.Equal(63, Cfg.ServerName.Length);
+        var (allowed, invalid, required) = (Cfg.AllowedIds.ToList(), Cfg.AllowlistInvalid, Cfg.RequiredMods.ToList());
+        (Cfg.AllowlistInvalid, Cfg.ServerName) = (false, "Moon Sweepers Dedicated Server");
+        Cfg.AllowedIds.Clear();
+        Cfg.RequiredMods.Clear();
+        Assert.Equal(Role.Server, Cfg.Role);
         Assert.Equal((15, 1, 30), (Cfg.MaxPlayers, Cfg.Slot, Cfg.ServerFps));
-        Assert.Contains(76561198000000001UL, Cfg.AllowedIds);
-        Assert.True(Cfg.AllowlistInvalid);                                      // "42" is not an individual account
-        Assert.Equal(["a@1", "b"], Cfg.RequiredMods.Select(m => m.ToString()));
+        Assert.Equal([76561198000000001UL], allowed);
+        Assert.True(invalid);                                                   // "42" is not an individual account
+        Assert.Equal(["a@1", "b"], required.Select(m => m.ToString()));
         Assert.Equal(ModPolicy.Strict, Cfg.Policy);
         Assert.Equal(Path.Combine(root, "moon-ds", "runtime"), Cfg.RuntimeDir);
         Assert.False(Cfg.ValidPlayerId(0x0110000100000000));

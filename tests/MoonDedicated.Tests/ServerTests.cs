@@ -105,15 +105,16 @@ internal static unsafe class TestPeer
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
         var received = stackalloc IntPtr[1];
-        while (DateTime.UtcNow < end)
+        do
         {
             if (Steam.MsgReceive(Steam.ClientMessages, Protocol.Channel, received, 1) == 1)
             {
                 try { Assert.True(Protocol.TryParse(*(byte**)received[0], *(int*)(received[0] + 8), out var type, out var payload)); return (type, payload!); }
                 finally { Steam.MessageRelease(received[0]); }
             }
-            Thread.Sleep(20);
+            if (seconds > 0) Thread.Sleep(20);
         }
+        while (DateTime.UtcNow < end);
         throw new TimeoutException("no answer from the server");
     }
 

@@ -76,14 +76,15 @@ public class HookTests
     [Fact]
     public void UncommittedTransactionRemovesItsHooksAndCommittedKeepsThem()
     {
+        var active = Il2.Method(Game.KNewHire, "get_Active", 0);
         D_Bool0? original = null;
         using (new Hooks.Transaction())
         {
-            original = Hooks.Method<D_Bool0>(Game.KLobby, "get_IsHost", 0, mi => 1);
-            Assert.True(Il2.CallBool(Game.M_IsHost));
+            original = Hooks.Method<D_Bool0>(Game.KNewHire, "get_Active", 0, mi => 1);
+            Assert.True(Il2.CallBool(active));
             Assert.Equal(0, original(0));                                   // the trampoline runs the game's own body
         }
-        Assert.False(Il2.CallBool(Game.M_IsHost));
+        Assert.False(Il2.CallBool(active));
         var kept = new Hooks.Transaction();
         Hooks.Method<D_Bool0>(Game.KLobby, "get_Busy", 0, mi => 1);
         kept.Commit();

@@ -161,8 +161,7 @@ void *steam_sym(const char *n) {
     static void *h;
     void *p = dlsym(RTLD_DEFAULT, n);
     if (p) return p;
-    if (!h) h = dlopen("libsteam_api64.so", RTLD_NOLOAD | RTLD_LAZY);
-    if (!h) h = dlopen("libsteam_api64.so", RTLD_LAZY);
+    if (!h) h = dlopen("steam_api64", RTLD_NOLOAD | RTLD_LAZY);
     return h ? dlsym(h, n) : NULL;
 }
 #define ACC(N) HOOKABLE(void *, NM_##N, (void *mi), (mi)) { STEAM(f, #N); return f ? ((void *(*)(void))f)() : NULL; }

@@ -135,7 +135,9 @@ HOOKABLE(void, MoonSession_LoadSelectedSlot, (void *mi), (mi)) {
     if (!MoonSaveSlots_IsSigned(G.selected, NULL)) { rt_throw(c_exception, "The selected save slot is not signed"); return; }
     begin_load(0);
 }
-HOOKABLE(void, MoonSession_QuitGame, (void *mi), (mi)) { G.quit = 1; }
+void MoonLobby_Leave(void *mi);
+/* Both exits leave the lobby first, through its entry. */
+HOOKABLE(void, MoonSession_QuitGame, (void *mi), (mi)) { MoonLobby_Leave(NULL); G.quit = 1; }
 void MoonMainMenu_OnEnable(void *self, void *mi);
 static void menu_create(void) {
     G.menu = (Menu *)rt_new(k_menu);
@@ -145,6 +147,7 @@ static void menu_create(void) {
 }
 HOOKABLE(void, MoonSession_ReturnToMenu, (void *mi), (mi)) {
     if (G.state == ST_MENU) return;
+    MoonLobby_Leave(NULL);
     G.world = NULL; G.crew = NULL; G.walker = G.joonas = G.mask = G.prints = G.canister = G.texarr = NULL;
     G.newhire = 0;
     G.state = ST_MENU;

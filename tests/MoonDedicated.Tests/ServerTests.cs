@@ -190,6 +190,62 @@ public class ServerTests(RunningServer server) : IClassFixture<RunningServer>
     }
 
     [Fact]
+    public void ClientJoinsEndWithTheServersNotice()
+    {
+        using (var client = new RunningClient(new() { ["MOON_STUB_STEAM_ID"] = TestPeer.Allowed.ToString() }))
+        {
+            Assert.Equal("Wrong server password", client.Outcome(() => client.Join(ServerId, "nope")));
+            Assert.Equal("Required mods: missing: need.mod@1.0", client.Outcome(() => client.Join(ServerId, "pw")));
+            Assert.Equal("The join request was too old; press Join again.", client.Outcome(() => client.Join(ServerId, "pw", age: 700_000)));
+            Assert.False(File.Exists(Path.Combine(client.ModDir, "connect.json")));
+        }
+        using (var client = new RunningClient(new() { ["MOON_STUB_STEAM_ID"] = TestPeer.Allowed.ToString(), ["MOON_STUB_PLUGINS"] = "need.mod@1.0" }))
+            Assert.Equal("This Steam account does not own the game", client.Outcome(() => client.Join(ServerId, "pw")));
+    }
+
+    [Fact]
+    public void BrowserAddsQueriesFavouritesAndJoinsSavedServers()
+    {
+        var home = HostRun.NewGameDir();
+        var six = Enumerable.Range(1, 6).Select(i => new { name = "Old " + i, address = "127.0.0.2:" + (30000 + i), favorite = false });
+        File.WriteAllText(Path.Combine(home, "servers.json"), JsonSerializer.Serialize(new { game_dir = "", servers = six }));
+        // Screen 1120x740 puts the browser's design point (x, y) at pixel (x + 10, y + 10).
+        string[] input =
+        [
+            "wait 5", "choose Dedicated servers", "wait 50",
+            "click 39 85", "click 45 140", "type Local", "click 45 230", "type not a host!", "click 45 300", "wait 5",
+            "click 45 230", "key 97 1", "type 127.0.0.1:" + server.QueryPort, "click 45 300", "wait 30",
+            "click 470 85", "wait 5",
+            "click 39 85", "click 45 230", "type 127.0.0.1:" + server.QueryPort, "click 45 300", "wait 5", "click 265 300", "wait 5",
+            "click 180 570", "type pw", "click 760 570", "wait 60",
+        ];
+        using var client = new RunningClient(new() { ["MOON_DS_HOME"] = home, ["MOON_STUB_STEAM_ID"] = TestPeer.Allowed.ToString(), ["MOON_STUB_PLUGINS"] = "need.mod@1.0" }, input);
+        client.Wait(() => File.Exists(Path.Combine(client.ModDir, "last-join.json")));
+        var labels = client.Labels;
+        Assert.Contains("MOON SWEEPERS — DEDICATED SERVERS", labels);
+        Assert.Contains("Invalid URI", labels);
+        Assert.Contains("Page 2 / 2", labels);
+        Assert.Contains("Test Server   0/4 players   game 1.0.7   Password required", labels);
+        Assert.Contains("Mods: need.mod@1.0", labels);
+        Assert.Contains("This address is already saved", labels);
+        Assert.Contains("join request for Test Server", client.Log);
+        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, "servers.json"))).RootElement.GetProperty("servers");
+        Assert.Equal(7, saved.GetArrayLength());
+        Assert.Equal(("Local", "127.0.0.1:" + server.QueryPort, true), (saved[6].GetProperty("name").GetString(), saved[6].GetProperty("address").GetString(), saved[6].GetProperty("favorite").GetBoolean()));
+        client.Wait(() => client.Labels.Contains("This Steam account does not own the game"));
+    }
+
+    [Fact]
+    public void BrowserKeepsAnUnreadableServerList()
+    {
+        var home = HostRun.NewGameDir();
+        File.WriteAllText(Path.Combine(home, "servers.json"), "{broken");
+        using var client = new RunningClient(new() { ["MOON_DS_HOME"] = home }, ["wait 5", "choose Dedicated servers", "wait 20", "click 39 85", "wait 20"]);
+        client.Wait(() => client.Labels.Contains("Saved servers could not be loaded. Original file retained"));
+        Assert.Equal("{broken", File.ReadAllText(Path.Combine(home, "servers.json")));
+    }
+
+    [Fact]
     public void OperatorDiagnosticsRunProbesWhenEnabled()
     {
         File.WriteAllText(Path.Combine(server.ModDir, "native-tests.enabled"), "");

@@ -404,8 +404,10 @@ static void arrive(void) {
 static void pace(void) {
     struct timespec now;
     clock_gettime(CLOCK_MONOTONIC, &now);
-    if (target_fps > 0 && G.last.tv_sec) {
-        long long period = 1000000000LL / target_fps;
+    extern int vsync;
+    int fps = vsync > 0 ? 60 / vsync : target_fps;
+    if (fps > 0 && G.last.tv_sec) {
+        long long period = 1000000000LL / fps;
         long long next = G.last.tv_sec * 1000000000LL + G.last.tv_nsec + period;
         long long cur = now.tv_sec * 1000000000LL + now.tv_nsec;
         if (cur < next) {

@@ -43,7 +43,7 @@ typedef struct { Obj o; Style *label; } Skin;
 Class *k_texarr, *k_tex2d;
 static Class *k_style, *k_skin, *k_event;
 int target_fps = -1, quit_requested;
-static int vsync = 1;
+int vsync = 1; /* as in the engine: with vsync on (a 60 Hz display) targetFrameRate is ignored */
 static Obj *white;
 static Skin *skin;
 static Event *event;

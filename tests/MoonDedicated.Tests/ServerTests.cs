@@ -236,6 +236,19 @@ public class ServerTests(RunningServer server) : IClassFixture<RunningServer>
     }
 
     [Fact]
+    public void BrowserEditsDeletesAndCloses()
+    {
+        var home = HostRun.NewGameDir();
+        File.WriteAllText(Path.Combine(home, "servers.json"), JsonSerializer.Serialize(new { game_dir = "", servers = new[] { new { name = "A", address = "127.0.0.2:30001", favorite = true }, new { name = "B", address = "127.0.0.2:30002", favorite = false } } }));
+        string[] input = ["wait 5", "choose Dedicated servers", "wait 5", "click 880 85", "click 45 140", "key 97 1", "type Renamed", "click 45 300", "wait 5", "click 39 187", "click 655 85", "wait 5", "click 965 31", "wait 5"];
+        using var client = new RunningClient(new() { ["MOON_DS_HOME"] = home }, input);
+        client.Wait(() => client.Labels.Split("row Dedicated servers").Length > 2);   // the menu's rows come back on Close
+        var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(home, "servers.json"))).RootElement.GetProperty("servers");
+        Assert.Equal(("Renamed", "127.0.0.2:30001", true), (saved[0].GetProperty("name").GetString(), saved[0].GetProperty("address").GetString(), saved[0].GetProperty("favorite").GetBoolean()));
+        Assert.Equal(1, saved.GetArrayLength());
+    }
+
+    [Fact]
     public void BrowserKeepsAnUnreadableServerList()
     {
         var home = HostRun.NewGameDir();
@@ -269,14 +282,25 @@ public class ServerLifecycleTests
     [Fact]
     public void FailedSteamStartIsRetriedAndStopSavesThenExits()
     {
-        using var server = new RunningServer(27420, new() { ["MOON_STUB_GS_INIT_FAILURES"] = "1", ["MOON_SERVER_FPS"] = "10" });
+        using var server = new RunningServer(27420, new() { ["MOON_STUB_GS_INIT_FAILURES"] = "1", ["MOON_DS_ENABLE_NATIVE_PROBES"] = "1" });
         Assert.Contains("failed to initialize on ports 27420/27421 (attempt 1)", server.Log);
         Assert.Equal(2, server.State().GetProperty("errors").GetProperty("steam_start_attempts").GetInt32());
+        server.Command("probe", "probe-clean 1 2 3 0.5");
+        server.WaitForLog("probe-clean at (1, 2, 3) radius 0.5: result 1");
         server.Command("stop", "stop");
         Assert.True(server.Process.WaitForExit(30000));
         Assert.Equal(0, server.Process.ExitCode);
         Assert.Equal("stopped", server.State().GetProperty("phase").GetString());
         Assert.Contains("stopping after the final save", server.Log);
         Assert.True(File.Exists(Path.Combine(server.Game, "world", "MoonSessions", "slot-2", "world.json")));
+    }
+
+    [Fact]
+    public void ServerHoldsItsFrameRate()
+    {
+        var watch = Stopwatch.StartNew();
+        var (code, _) = HostRun.Run("plugin", HostRun.NewGameDir(), new() { ["MOON_DEDICATED"] = "1", ["MOON_SERVER_FPS"] = "10", ["MOON_STUB_FRAMES"] = "45", ["MOON_GAME_PORT"] = "27430", ["MOON_QUERY_PORT"] = "27431" });
+        Assert.Equal(0, code);
+        Assert.True(watch.Elapsed > TimeSpan.FromSeconds(4), "45 frames took " + watch.Elapsed);   // 60 fps would take under a second
     }
 }

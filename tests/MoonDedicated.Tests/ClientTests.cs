@@ -33,12 +33,12 @@ public sealed class RunningClient : IDisposable
         File.WriteAllText(Path.Combine(ModDir, "connect.json"), JsonSerializer.Serialize(new { address = "127.0.0.1", steam_id = server.ToString(), password, name = "Test Server", created_unix_ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - age }));
 
     /// <summary>Waits for the next outcome written to last-join.json and returns its message.</summary>
-    public string Outcome(Action act)
+    public string Outcome(Action act, int seconds = 20)
     {
         var file = Path.Combine(ModDir, "last-join.json");
         var before = File.Exists(file) ? File.ReadAllText(file) : "";
         act();
-        Wait(() => File.Exists(file) && File.ReadAllText(file) != before);
+        Wait(() => File.Exists(file) && File.ReadAllText(file) != before, seconds);
         return JsonDocument.Parse(File.ReadAllText(file)).RootElement.GetProperty("message").GetString()!;
     }
 
@@ -126,5 +126,40 @@ public class ClientTests
         Assert.Equal("You left the server.", client.Outcome(() => server.Send(Msg.GoodbyeAck, null)));
         Assert.Contains("Native tool strokes and reliable messages drained before leaving", client.Log);
         Assert.Contains("client-leave-drained", File.ReadAllText(Path.Combine(client.ModDir, "native-captures.jsonl")));
+    }
+
+    static (ServerPeer, RunningClient, byte[]) Joined(int port)
+    {
+        var server = new ServerPeer(port);
+        var client = new RunningClient(new() { ["MOON_STUB_STEAM_ID"] = Self.ToString() }, diagnostics: true);
+        client.Join(server.Id, "");
+        server.Receive(Msg.AuthRequest);
+        var roster = Protocol.Encode(new Roster { Server = server.Id, Name = "Fake Server", Players = [new(Self, "Player")] });
+        Assert.Equal("Joined Fake Server.", client.Outcome(() => server.Send(Msg.Roster, roster)));
+        return (server, client, roster);
+    }
+
+    [Fact]
+    public void LeavingFromTheGameWaitsForTheAckThenLeavesUnconfirmed()
+    {
+        var (server, client, _) = Joined(27462);
+        using (server) using (client)
+        {
+            var message = client.Outcome(() =>
+            {
+                File.WriteAllText(Path.Combine(client.ModDir, "native-probe.txt"), "leave");  // the game's own ReturnToMenu
+                server.Receive(Msg.Goodbye);
+            });
+            Assert.Equal("Left with synchronization unconfirmed.", message);
+            Assert.Contains("Leaving before synchronization was confirmed", client.Log);
+        }
+    }
+
+    [Fact]
+    public void SilentServerDisconnectsTheClient()
+    {
+        var (server, client, _) = Joined(27464);
+        using (server) using (client)
+            Assert.Equal("The server stopped responding.", client.Outcome(() => { }, Cfg.SessionTimeoutSeconds + 10));
     }
 }

@@ -700,17 +700,10 @@ internal static partial class DedicatedServer
 		foreach (var closing in closingPeers.Where(c => now >= c.Value).ToList())
 		{
 			closingPeers.Remove(closing.Key);
-			CloseSession(closing.Key);
+			Steam.Close(Steam.ServerMessages, closing.Key);
 		}
 		foreach (var silent in peers.Values.Where(p => now - p.Heard > Cfg.SessionTimeoutSeconds * 1000L).ToList())
 			Drop(silent, Why.Generic, "Timed out: the server heard nothing for " + Cfg.SessionTimeoutSeconds + " seconds", false, false);
-	}
-
-	private static unsafe void CloseSession(ulong id)
-	{
-		var identity = stackalloc byte[Steam.IdentitySize];
-		Steam.MakeIdentity(identity, id);
-		Steam.MsgClose(Steam.ServerMessages, identity);
 	}
 
 	/// <summary>
@@ -782,7 +775,7 @@ internal static partial class DedicatedServer
 		Steam.EndAuthSession(Steam.Server, peer.Id);
 		if (!quiet) Refuse(peer.Id, code, message);
 		if (graceful) closingPeers[peer.Id] = Environment.TickCount64 + 2000;
-		else CloseSession(peer.Id);
+		else Steam.Close(Steam.ServerMessages, peer.Id);
 		Log.Info("player dropped: " + peer.Name + " (" + peer.Id + "): " + message);
 		if (!peer.Authed) return;
 		OnPlayerLeft();

@@ -57,11 +57,12 @@ namespace MoonDedicated
             System.Runtime.InteropServices.Marshal.Copy(bytes, 0, Il2.ArrayData(array), bytes.Length);
             return array;
         }
-        static unsafe nint First(nint list)
-        {
-            int index = 0;
-            return Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Item", 1), list, (nint)(&index));
-        }
+        static nint First(nint list) => Item(list, 0);
+        internal static unsafe nint Item(nint list, int index) => Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Item", 1), list, (nint)(&index));
+        /// <summary>
+        /// The list's Count; a missing list counts as empty.
+        /// </summary>
+        internal static int Count(nint list) => list == 0 ? 0 : Il2.Int(Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Count", 0), list));
         internal static byte[] Bytes(nint array)
         {
             var bytes = new byte[Il2.ArrayLength(array)];

@@ -132,11 +132,7 @@ namespace MoonDedicated
         {
             if (!File.Exists(Path.Combine(Cfg.ModDir, "native-tests.enabled"))) return;
             var crew = Il2.Invoke(Game.M_CrewInstance);
-            int Count(string field)
-            {
-                var list = crew == 0 ? 0 : Il2.GetRef(crew, Il2.Field(Game.KCrew, field));
-                return list == 0 ? 0 : Il2.Int(Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Count", 0), list));
-            }
+            int Count(string field) => NativeCleaningChecks.Count(crew == 0 ? 0 : Il2.GetRef(crew, Il2.Field(Game.KCrew, field)));
             var line = JsonSerializer.Serialize(new { label, world = world != 0, progress = world == 0 ? 0 : Il2.GetField<int>(world, Game.F_WorldProgress), pending_strokes = Count("pendingStrokes"), outbox = Count("outbox") });
             File.AppendAllText(Path.Combine(Cfg.ModDir, "native-captures.jsonl"), line + Environment.NewLine);
         }
@@ -157,19 +153,17 @@ namespace MoonDedicated
             Capture(world, label);
             var chunk = Il2.GetRef(world, Il2.Field(Game.KWorld, "dustChunk"));
             var pages = chunk == 0 ? 0 : Il2.GetRef(chunk, Il2.Field(Il2.ClassOf(chunk), "pages"));
-            int count = pages == 0 ? 0 : Il2.Int(Il2.Invoke(Il2.Method(Il2.ClassOf(pages), "get_Count", 0), pages));
+            int count = NativeCleaningChecks.Count(pages);
             var text = new System.Text.StringBuilder("dust pages: " + count + Environment.NewLine);
             for (int i = 0; i < count; i++)
             {
-                var page = ItemAt(pages, i);
+                var page = NativeCleaningChecks.Item(pages, i);
                 var data = NativeCleaningChecks.Bytes(Il2.GetRef(page, Il2.Field(Il2.ClassOf(page), "data")));
                 text.AppendLine("page " + i + ": " + data.Length + " bytes, sha256 " + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
             }
             File.WriteAllText(OutputPath(label), text.ToString());
             Log.Info("native probe: dump written to " + OutputPath(label));
         }
-
-        static unsafe nint ItemAt(nint list, int index) => Il2.Invoke(Il2.Method(Il2.ClassOf(list), "get_Item", 1), list, (nint)(&index));
 
         /// <summary>
         /// Hands the crew one straight test stroke (start, end, direction, width, depth and padding,
@@ -200,7 +194,7 @@ namespace MoonDedicated
             int key = 0;
             bool ok = Il2.TryInvoke(Il2.Method(Game.KWorld, "CleanDownTo", 3), world, out _, chunk, (nint)(&key), bytes);
             var pages = chunk == 0 ? 0 : Il2.GetRef(chunk, Il2.Field(Il2.ClassOf(chunk), "pages"));
-            var first = pages == 0 ? 0 : ItemAt(pages, 0);
+            var first = pages == 0 ? 0 : NativeCleaningChecks.Item(pages, 0);
             var applied = first == 0 ? [] : NativeCleaningChecks.Bytes(Il2.GetRef(first, Il2.Field(Il2.ClassOf(first), "data")));
             bool same = ok && applied.AsSpan(0, Math.Min(applied.Length, page.Length)).SequenceEqual(page) && applied.Length >= page.Length;
             var message = "native probe: repair-check " + (same ? "passed" : "failed" + (ok ? ": page changed" : ": " + Il2.LastError));

@@ -618,12 +618,7 @@ namespace MoonDedicated
             if (!active) { Result(ok, message); return; }
             bool inWorld = joinStarted;
             if (ticket != 0) Steam.CancelAuthTicket(Steam.User, ticket);
-            if (interfaces)
-            {
-                byte* identity = stackalloc byte[Steam.IdentitySize];
-                Steam.MakeIdentity(identity, serverId);
-                Steam.MsgClose(Steam.ClientMessages, identity);
-            }
+            if (interfaces) Steam.Close(Steam.ClientMessages, serverId);
             Result(ok, message);
             Array.Clear(ticketBuf, 0, ticketBuf.Length);
             active = connected = joinStarted = joinedWorld = interfaces = ticketReady = ticketFailed = false;

@@ -268,4 +268,14 @@ internal static unsafe class Steam
         MakeIdentity(identity, steamId);
         fixed (byte* data = frame) return MsgSend(iface, identity, data, (uint)frame.Length, SendReliable, channel) == 1;
     }
+
+    /// <summary>
+    /// Closes the interface's messaging session with the SteamID.
+    /// </summary>
+    public static void Close(IntPtr iface, ulong steamId)
+    {
+        byte* identity = stackalloc byte[IdentitySize];
+        MakeIdentity(identity, steamId);
+        MsgClose(iface, identity);
+    }
 }

@@ -6,14 +6,18 @@ namespace MoonDedicated.Tests;
 
 public class StartTests
 {
-    static readonly Dictionary<string, string> Server = new() { ["MOON_DEDICATED"] = "1", ["MOON_VALIDATE_ONLY"] = "1" };
+    /// <summary>Runs server validation through the host; returns the exit code and server.log.</summary>
+    static (int Code, string Log) Validate(string name, string value)
+    {
+        var game = HostRun.NewGameDir();
+        var (code, _) = HostRun.Run("plugin", game, new() { ["MOON_DEDICATED"] = "1", ["MOON_VALIDATE_ONLY"] = "1", [name] = value });
+        return (code, File.ReadAllText(Path.Combine(game, "BepInEx", "moon-ds", "server.log")));
+    }
 
     [Fact]
     public void ServerValidationPassesWithCleaningChecksAndExitsZero()
     {
-        var game = HostRun.NewGameDir();
-        var (code, _) = HostRun.Run("plugin", game, new(Server) { ["MOON_NATIVE_CLEANING_CHECKS"] = "1" });
-        var log = File.ReadAllText(Path.Combine(game, "BepInEx", "moon-ds", "server.log"));
+        var (code, log) = Validate("MOON_NATIVE_CLEANING_CHECKS", "1");
         Assert.Equal(0, code);
         Assert.Contains("dedicated server hooks installed", log);
         Assert.Contains("native cleaning checks passed", log);
@@ -23,9 +27,7 @@ public class StartTests
     [Fact]
     public void ServerValidationFailsOnAnotherGameVersion()
     {
-        var game = HostRun.NewGameDir();
-        var (code, _) = HostRun.Run("plugin", game, new(Server) { ["MOON_STUB_GAME_VERSION"] = "1.0.8" });
-        var log = File.ReadAllText(Path.Combine(game, "BepInEx", "moon-ds", "server.log"));
+        var (code, log) = Validate("MOON_STUB_GAME_VERSION", "1.0.8");
         Assert.Equal(1, code);
         Assert.Contains("Unsupported running game version '1.0.8'", log);
         Assert.Contains("VALIDATION FAILED", log);

@@ -16,6 +16,7 @@ static unsafe class Host
 {
     [DllImport("libc.so.6")] static extern nint dlopen(string path, int flags);
     [DllImport("libc.so.6")] static extern nint dlerror();
+    [DllImport("libc.so.6")] static extern int setenv(string name, string value, int overwrite);
 
     static int Main(string[] args)
     {
@@ -23,6 +24,9 @@ static unsafe class Host
         var game = Path.GetFullPath(args[1]);
         Paths.BepInExRootPath = Path.Combine(game, "BepInEx");
         Directory.CreateDirectory(Paths.BepInExRootPath);
+        // A relative input or label log names a file in the folder the command was started from.
+        var input = Environment.GetEnvironmentVariable("MOON_STUB_INPUT") is { Length: > 0 } file ? Path.GetFullPath(file) : null;
+        if (Environment.GetEnvironmentVariable("MOON_STUB_LABEL_LOG") is { Length: > 0 } log) setenv("MOON_STUB_LABEL_LOG", Path.GetFullPath(log), 1);
         Directory.SetCurrentDirectory(game);
         if (args[0] == "patcher")
         {
@@ -55,7 +59,7 @@ static unsafe class Host
         }
         plugin.Load();
 
-        var script = Environment.GetEnvironmentVariable("MOON_STUB_INPUT") is { Length: > 0 } file ? new Queue<string>(File.ReadAllLines(file)) : new Queue<string>();
+        var script = input != null ? new Queue<string>(File.ReadAllLines(input)) : new Queue<string>();
         long limit = long.TryParse(Environment.GetEnvironmentVariable("MOON_STUB_FRAMES"), out var l) ? l : 0;
         long waitUntil = 0;
         void Gui(int type, float x, float y, int key, int character, int control)

@@ -467,12 +467,12 @@ namespace MoonDedicated
                 Game.PublishLobbyState(serverId, false, serverName);
             }
         }
-    
+
         // ---- tick ----
 
         /// <summary>
         /// Runs every frame from the Steam Update hook: writes the installed-mods list once, polls
-        /// for join requests while idle, and otherwise walks the join through Steam, the ticket,
+        /// for join requests, and during a join walks the join through Steam, the ticket,
         /// the AuthRequest and the world join, keeps it alive with pings and drives a leave.
         /// </summary>
         private unsafe static void Tick()
@@ -481,11 +481,9 @@ namespace MoonDedicated
             tickCount++;
             if (!modsWritten) { modsWritten = true; Mods.WriteInstalledFile(); }
             NativeSyncDiagnostics.Tick();
-            if (!active)
-            {
-                if (now >= nextPoll) { nextPoll = now + 500; PollRequest(); }
-                return;
-            }
+            // Polled whether or not a join is active, so a new request can replace a pending join.
+            if (now >= nextPoll) { nextPoll = now + 500; PollRequest(); }
+            if (!active) return;
             if (now >= nextDiagnostics) { nextDiagnostics = now + 10000; Log.Info("join " + phase + " (" + tickCount + " ticks)"); }
             if (!interfaces)
             {
@@ -632,5 +630,5 @@ namespace MoonDedicated
                 try { originalReturnToMenu(0); } finally { executingLeave = false; }
             }
         }
-}
+    }
 }

@@ -103,7 +103,10 @@ public class ClientTests
     {
         using var server = new ServerPeer(27460);
         using var client = new RunningClient(new() { ["MOON_STUB_STEAM_ID"] = Self.ToString(), ["MOON_STUB_PERSONA"] = "Ann" }, diagnostics: true);
-        client.Join(server.Id, "pw");
+        // A join to a server that never answers is replaced by the next request while it is pending.
+        client.Join(server.Id + 1, "");
+        client.Wait(() => client.Log.Contains("join request for Test Server (" + (server.Id + 1) + ")"));
+        Assert.Equal("Switching to the newly selected server.", client.Outcome(() => client.Join(server.Id, "pw")));
         var request = Protocol.DecodeAuth(server.Receive(Msg.AuthRequest).Payload);
         Assert.Equal(("Ann", "pw", "1.0.7", 32), (request.Name, request.Password, request.GameVersion, request.Ticket.Length));
         Assert.Contains(request.Mods, m => m.Guid == Mods.OwnGuid);

@@ -582,7 +582,7 @@ internal static partial class DedicatedServer
 		startAttempts++;
 		nextStart = now + 5000;
 		byte ok;
-		fixed (byte* version = "1.0.7\0"u8) ok = Steam.GameServerInit(0, 0, (ushort)Cfg.GamePort, (ushort)Cfg.QueryPort, 3, version);
+		using (var version = new CStr(Cfg.GameVersion)) ok = Steam.GameServerInit(0, 0, (ushort)Cfg.GamePort, (ushort)Cfg.QueryPort, 3, version.P);
 		if (ok == 0)
 		{
 			lastError = "Steam game server failed to initialize on ports " + Cfg.GamePort + "/" + Cfg.QueryPort + " (attempt " + startAttempts + ")";

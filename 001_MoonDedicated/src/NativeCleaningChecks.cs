@@ -33,7 +33,7 @@ namespace MoonDedicated
                 Require(Bytes(Il2.GetRef(page, Il2.Field(pageClass, name))).SequenceEqual(expected), name + " pixels changed during save/restore");
             }
         }
-            /// <summary>
+        /// <summary>
         /// Builds the chunk, lets the game split it into its page, saves and restores the chunk
         /// state, and requires the page to come back with the same bytes as the coarse grid.
         /// </summary>
@@ -69,5 +69,5 @@ namespace MoonDedicated
             if (bytes.Length > 0) System.Runtime.InteropServices.Marshal.Copy(Il2.ArrayData(array), bytes, 0, bytes.Length);
             return bytes;
         }
-}
+    }
 }

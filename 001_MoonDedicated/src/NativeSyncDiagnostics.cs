@@ -122,7 +122,10 @@ namespace MoonDedicated
                 return new Vector(a.X * scale, a.Y * scale, a.Z * scale);
             }
         }
-            static string OutputPath(string label) => Path.Combine(Cfg.ModDir, "native-" + string.Concat(label.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_')) + ".txt");
+
+        static string OutputPath(string label)
+            => Path.Combine(Cfg.ModDir, "native-"
+                + string.Concat(label.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_')) + ".txt");
 
         /// <summary>
         /// Appends one JSON line to native-captures.jsonl with the world's progress and the crew's
@@ -132,9 +135,18 @@ namespace MoonDedicated
         {
             if (!File.Exists(Path.Combine(Cfg.ModDir, "native-tests.enabled"))) return;
             var crew = Il2.Invoke(Game.M_CrewInstance);
-            int Count(string field) => NativeCleaningChecks.Count(crew == 0 ? 0 : Il2.GetRef(crew, Il2.Field(Game.KCrew, field)));
-            var line = JsonSerializer.Serialize(new { label, world = world != 0, progress = world == 0 ? 0 : Il2.GetField<int>(world, Game.F_WorldProgress), pending_strokes = Count("pendingStrokes"), outbox = Count("outbox") });
-            File.AppendAllText(Path.Combine(Cfg.ModDir, "native-captures.jsonl"), line + Environment.NewLine);
+            int Count(string field)
+                => NativeCleaningChecks.Count(crew == 0 ? 0 : Il2.GetRef(crew, Il2.Field(Game.KCrew, field)));
+            var line = JsonSerializer.Serialize(new
+            {
+                label,
+                world = world != 0,
+                progress = world == 0 ? 0 : Il2.GetField<int>(world, Game.F_WorldProgress),
+                pending_strokes = Count("pendingStrokes"),
+                outbox = Count("outbox")
+            });
+            File.AppendAllText(Path.Combine(Cfg.ModDir, "native-captures.jsonl"),
+                line + Environment.NewLine);
         }
 
         /// <summary>
@@ -143,7 +155,8 @@ namespace MoonDedicated
         static void Entities(nint world, string label)
         {
             var lines = Il2.Fields(Il2.ClassOf(world)).Where(f => (Il2.FieldFlags(f) & 0x10) == 0)
-                .Select(f => Il2.FieldType(f) + " " + Il2.FieldName(f) + " @" + Il2.FieldOffset(f) + " = 0x" + Il2.GetField<long>(world, f).ToString("x"));
+                .Select(f => Il2.FieldType(f) + " " + Il2.FieldName(f) + " @" + Il2.FieldOffset(f)
+                    + " = 0x" + Il2.GetField<long>(world, f).ToString("x"));
             File.WriteAllLines(OutputPath(label), lines);
             Log.Info("native probe: entities written to " + OutputPath(label));
         }
@@ -158,8 +171,10 @@ namespace MoonDedicated
             for (int i = 0; i < count; i++)
             {
                 var page = NativeCleaningChecks.Item(pages, i);
-                var data = NativeCleaningChecks.Bytes(Il2.GetRef(page, Il2.Field(Il2.ClassOf(page), "data")));
-                text.AppendLine("page " + i + ": " + data.Length + " bytes, sha256 " + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
+                var data = NativeCleaningChecks.Bytes(Il2.GetRef(page,
+                    Il2.Field(Il2.ClassOf(page), "data")));
+                text.AppendLine("page " + i + ": " + data.Length + " bytes, sha256 "
+                    + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
             }
             File.WriteAllText(OutputPath(label), text.ToString());
             Log.Info("native probe: dump written to " + OutputPath(label));
@@ -176,7 +191,8 @@ namespace MoonDedicated
             var direction = new Vector(1, 0, 0);
             var end = start + direction * 2;
             var stroke = stackalloc float[19];
-            float[] values = [start.X, start.Y, start.Z, end.X, end.Y, end.Z, direction.X, direction.Y, direction.Z, 0.5f, 0.1f];
+            float[] values = [start.X, start.Y, start.Z, end.X, end.Y, end.Z,
+                direction.X, direction.Y, direction.Z, 0.5f, 0.1f];
             for (int i = 0; i < values.Length; i++) stroke[i] = values[i];
             nint pointer = (nint)stroke;
             bool ok = Il2.TryInvoke(Il2.Method(Game.KCrew, "OnStroke", 1), crew, out _, (nint)(&pointer));
@@ -192,13 +208,17 @@ namespace MoonDedicated
             var page = Enumerable.Range(0, 64).Select(i => (byte)(i * 3)).ToArray();
             var bytes = NativeCleaningChecks.Array(page);
             int key = 0;
-            bool ok = Il2.TryInvoke(Il2.Method(Game.KWorld, "CleanDownTo", 3), world, out _, chunk, (nint)(&key), bytes);
+            bool ok = Il2.TryInvoke(Il2.Method(Game.KWorld, "CleanDownTo", 3), world, out _,
+                chunk, (nint)(&key), bytes);
             var pages = chunk == 0 ? 0 : Il2.GetRef(chunk, Il2.Field(Il2.ClassOf(chunk), "pages"));
             var first = pages == 0 ? 0 : NativeCleaningChecks.Item(pages, 0);
-            var applied = first == 0 ? [] : NativeCleaningChecks.Bytes(Il2.GetRef(first, Il2.Field(Il2.ClassOf(first), "data")));
-            bool same = ok && applied.AsSpan(0, Math.Min(applied.Length, page.Length)).SequenceEqual(page) && applied.Length >= page.Length;
-            var message = "native probe: repair-check " + (same ? "passed" : "failed" + (ok ? ": page changed" : ": " + Il2.LastError));
+            var applied = first == 0 ? []
+                : NativeCleaningChecks.Bytes(Il2.GetRef(first, Il2.Field(Il2.ClassOf(first), "data")));
+            bool same = ok && applied.Length >= page.Length
+                && applied.AsSpan(0, Math.Min(applied.Length, page.Length)).SequenceEqual(page);
+            var message = "native probe: repair-check "
+                + (same ? "passed" : "failed" + (ok ? ": page changed" : ": " + Il2.LastError));
             if (same) Log.Info(message); else Log.Warn(message);
         }
-}
+    }
 }

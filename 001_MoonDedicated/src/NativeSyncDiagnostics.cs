@@ -214,8 +214,7 @@ namespace MoonDedicated
             var first = pages == 0 ? 0 : NativeCleaningChecks.Item(pages, 0);
             var applied = first == 0 ? []
                 : NativeCleaningChecks.Bytes(Il2.GetRef(first, Il2.Field(Il2.ClassOf(first), "data")));
-            bool same = ok && applied.Length >= page.Length
-                && applied.AsSpan(0, Math.Min(applied.Length, page.Length)).SequenceEqual(page);
+            bool same = ok && applied.AsSpan().StartsWith(page);
             var message = "native probe: repair-check "
                 + (same ? "passed" : "failed" + (ok ? ": page changed" : ": " + Il2.LastError));
             if (same) Log.Info(message); else Log.Warn(message);

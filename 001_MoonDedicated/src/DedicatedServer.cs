@@ -242,7 +242,7 @@ internal static partial class DedicatedServer
 	{
 		// Messages are silently dropped while no server messaging handle is open.
 		if (Steam.ServerMessages == 0) return;
-		Steam.Send(Steam.ServerMessages, to, Protocol.Frame(type, payload), 3);
+		Steam.Send(Steam.ServerMessages, to, Protocol.Frame(type, payload), Protocol.Channel);
 	}
 
 	/// <summary>

@@ -29,8 +29,8 @@ internal static class Game
 	{
 		var app = Il2.Class(Il2.Image("UnityEngine.CoreModule.dll"), "UnityEngine", "Application");
 		RunningVersion = Il2.ReadString(Il2.Invoke(Il2.Method(app, "get_version", 0), 0, []));
-		if (RunningVersion == "1.0.7") return true;
-		Log.Error($"Unsupported running game version '{RunningVersion}'; this plugin requires 1.0.7. No hooks were installed.");
+		if (RunningVersion == Cfg.GameVersion) return true;
+		Log.Error($"Unsupported running game version '{RunningVersion}'; this plugin requires {Cfg.GameVersion}. No hooks were installed.");
 		return false;
 	}
 	/// <summary>

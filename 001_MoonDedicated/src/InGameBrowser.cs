@@ -338,7 +338,7 @@ public static partial class InGameBrowser
         try
         {
             if (q.SteamId == 0) throw new IOException("Server did not advertise its Steam ID");
-            if (q.Version != "1.0.7") throw new IOException("Server game version is " + q.Version + "; client requires 1.0.7");
+            if (q.Version != Cfg.GameVersion) throw new IOException("Server game version is " + q.Version + "; client requires " + Cfg.GameVersion);
             if (q.Players >= q.Capacity) throw new IOException("Server is full");
             var missing = Requirements(q);
             if (missing.Count > 0) throw new IOException(string.Join("; ", missing));

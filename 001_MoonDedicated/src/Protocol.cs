@@ -51,7 +51,7 @@ internal static class Protocol
         using var writer = new BinaryWriter(stream);
         // Header is magic (4 bytes), version 3 (2), type (2) and payload length (4), little-endian
         // as BinaryWriter writes them, so a 100-byte payload yields a 112-byte frame.
-        writer.Write(Magic); writer.Write((ushort)3); writer.Write((ushort)type); writer.Write((uint)payload.Length); writer.Write(payload);
+        writer.Write(Magic); writer.Write((ushort)Cfg.Protocol); writer.Write((ushort)type); writer.Write((uint)payload.Length); writer.Write(payload);
         writer.Flush();
         return stream.ToArray();
     }
@@ -66,7 +66,7 @@ internal static class Protocol
         var raw = BitConverter.ToUInt16(span.Slice(6, 2));
         var length = BitConverter.ToUInt32(span.Slice(8, 4));
         // The declared length must equal the received body exactly, and only types 1 to 8 pass.
-        if (magic != Magic || version != 3 || (ulong)length != (ulong)size - 12 || raw is < 1 or > 8) return false;
+        if (magic != Magic || version != Cfg.Protocol || (ulong)length != (ulong)size - 12 || raw is < 1 or > 8) return false;
         type = (Msg)raw;
         payload = span[12..].ToArray();
         return true;

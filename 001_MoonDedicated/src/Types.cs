@@ -13,10 +13,7 @@ public static class MyPluginInfo
 {
     public const string PLUGIN_GUID = "MoonDedicated";
     public const string PLUGIN_NAME = "MoonDedicated";
-    /// <summary>
-    /// Repeats BuildVersion.Value, so the two constants must be changed together.
-    /// </summary>
-    public const string PLUGIN_VERSION = "0.1.13";
+    public const string PLUGIN_VERSION = BuildVersion.Value;
 }
 
 /// <summary>

@@ -19,7 +19,7 @@ namespace MoonDedicated;
 ///   server     -> run the dedicated server and wait for remote players
 ///   otherwise  -> join dedicated servers as a player
 /// </summary>
-[BepInPlugin("moon.dedicated", "Moon Dedicated", "0.1.13")]
+[BepInPlugin(Mods.OwnGuid, "Moon Dedicated", BuildVersion.Value)]
 public class Plugin : BasePlugin
 {
     public override void Load()
@@ -33,7 +33,7 @@ public class Plugin : BasePlugin
             Cfg.Load(Paths.BepInExRootPath);
             // Server and client write separate log files in the mod folder.
             MoonDedicated.Log.FilePath = Path.Combine(Cfg.ModDir, Cfg.Role == Role.Server ? "server.log" : "client.log");
-            MoonDedicated.Log.Info("Moon Dedicated 0.1.13 loading in " + Cfg.Role + " mode (game 1.0.7, protocol 3)");
+            MoonDedicated.Log.Info("Moon Dedicated " + BuildVersion.Value + " loading in " + Cfg.Role + " mode (game " + Cfg.GameVersion + ", protocol " + Cfg.Protocol + ")");
             if (!Il2.Init())
             {
                 MoonDedicated.Log.Error("could not reach the game's IL2CPP runtime");

@@ -90,10 +90,9 @@ internal static partial class DedicatedServer
 	/// </summary>
 	private static unsafe bool ResolveStubs(nint native)
 	{
-		var messages = native;
 		nint Stub(string name, int argc, out nint mi)
 		{
-			mi = Il2.Method(messages, "ISteamNetworkingMessages_" + name, argc);
+			mi = Il2.Method(native, "ISteamNetworkingMessages_" + name, argc);
 			return Il2.Code(mi);
 		}
 		var send = Stub("SendMessageToUser", 6, out miSend);

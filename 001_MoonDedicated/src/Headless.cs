@@ -71,9 +71,9 @@ internal static partial class Headless
         Hooks.Method<D_Static0>(Game.KIntro, "Launch", 0, NoopStatic);
 
         // The host owns no local walker; its per-frame updates are skipped.
-        nint wheel = Game.C("MoonWalker");
+        nint walker = Game.C("MoonWalker");
         foreach (string lifecycle in new[] { "Update", "FixedUpdate", "LateUpdate" })
-            Hooks.Method<D_Inst0>(wheel, lifecycle, 0, NoopInst);
+            Hooks.Method<D_Inst0>(walker, lifecycle, 0, NoopInst);
 
         // A dedicated host has no pose to send.
         Hooks.Method<D_Inst0>(Game.KCrew, "SendPose", 0, NoopInst);

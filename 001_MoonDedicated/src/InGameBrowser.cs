@@ -470,9 +470,9 @@ public static partial class InGameBrowser
             var entry = store.servers[selected];
             if (results.TryGetValue(entry.address, out var q))
             {
-                string rawPolicy = q.Rules.GetValueOrDefault("moon_mods", "");
+                string requiredMods = q.Rules.GetValueOrDefault("moon_mods", "");
                 Label(q.Name + "   " + q.Players + "/" + q.Capacity + " players   game " + q.Version + "   " + (q.Password ? "Password required" : "No password"), 24, 465, 1048, 32);
-                Label("Mods: " + (rawPolicy.Length == 0 ? "none required" : rawPolicy), 24, 500, 1048, 50);
+                Label("Mods: " + (requiredMods.Length == 0 ? "none required" : requiredMods), 24, 500, 1048, 50);
                 Label("Password", 24, 560, 140, 32); password = Field(password, 165, 555, 550, true);
                 if (Button("Join server", 745, 555, 200))
                 {

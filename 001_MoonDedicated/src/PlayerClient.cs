@@ -47,7 +47,7 @@ namespace MoonDedicated
         /// lobby-membership and shift-started answers follow it.
         /// </summary>
         private static bool connected;
-        private static bool joinStarted;   // hook_join_lobby ran for the server
+        private static bool joinStarted;   // the game began joining the server's world
         private static bool joinedWorld;
         private static bool interfaces;
         private static bool ticketReady;
@@ -109,9 +109,9 @@ namespace MoonDedicated
         private static D_BoolU64 oIsMember;
         private static D_BoolU64 oInSteamLobby;
         private static D_BoolU64 oCanExchangeWith;
-        private static D_Static0 oRefresh1;
-        private static D_Static0 oRefresh2;
-        private static D_Static0 oRefresh3;
+        private static D_Static0 oRefreshMembers;
+        private static D_Static0 oRefreshMembersNow;
+        private static D_Static0 oRefreshLobby;
         private static D_Static0 oPresence;
         private static D_Static0 oShare;
         private static D_Static0 oInvite;
@@ -158,14 +158,14 @@ namespace MoonDedicated
 
             // Client-driven roster refreshes are redirected to the dedicated
             // server's authoritative answer.
-            oRefresh1 = Method<D_Static0>(kl, "RefreshMembers", 0,
-                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefresh1(mi); } }));
+            oRefreshMembers = Method<D_Static0>(kl, "RefreshMembers", 0,
+                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefreshMembers(mi); } }));
             // Before the connection completes, refresh requests are swallowed instead of being
             // passed to the game.
-            oRefresh2 = Method<D_Static0>(kl, "RefreshMembersNow", 0,
-                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefresh2(mi); } }));
-            oRefresh3 = Method<D_Static0>(kl, "RefreshLobby", 0,
-                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefresh3(mi); } }));
+            oRefreshMembersNow = Method<D_Static0>(kl, "RefreshMembersNow", 0,
+                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefreshMembersNow(mi); } }));
+            oRefreshLobby = Method<D_Static0>(kl, "RefreshLobby", 0,
+                new D_Static0((mi) => { if (active) { if (connected) { Publish(); } } else { oRefreshLobby(mi); } }));
 
             // Presence updates, look sharing, invites and removal publishing are suppressed
             // entirely while active and run normally otherwise.
@@ -311,8 +311,8 @@ namespace MoonDedicated
             // is called.
             bool sourceQuit = quitAfterDrain;
             // Record whether the native buffers reached zero before teardown.
-            var loggedOut = Invoke(Game.M_CrewInstance);
-            NativeSyncDiagnostics.Capture(loggedOut == 0 ? 0 : GetRef(loggedOut, Game.F_CrewBound), "client-leave-drained");
+            var crew = Invoke(Game.M_CrewInstance);
+            NativeSyncDiagnostics.Capture(crew == 0 ? 0 : GetRef(crew, Game.F_CrewBound), "client-leave-drained");
             if (leaveFailed)
             {
                 Log.Warn("Leaving before synchronization was confirmed: native or reliable messages remain pending");

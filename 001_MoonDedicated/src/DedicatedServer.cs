@@ -9,7 +9,6 @@
  */
 using System.Text.Json;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 namespace MoonDedicated;
 
 internal static partial class DedicatedServer

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Unity.IL2CPP.Hook;
-using MonoMod.RuntimeDetour;
 
 namespace MoonDedicated;
 

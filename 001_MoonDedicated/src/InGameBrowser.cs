@@ -89,21 +89,21 @@ public static partial class InGameBrowser
     public static void Install(object plugin)
     {
         var monoBehaviourType = Assembly.Load("UnityEngine.CoreModule").GetType("UnityEngine.MonoBehaviour", true)!;
-        var innerAsm = System.Reflection.Emit.AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MoonDedicated.UI"), System.Reflection.Emit.AssemblyBuilderAccess.Run);
+        var innerAsm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("MoonDedicated.UI"), AssemblyBuilderAccess.Run);
         var innerMod = innerAsm.DefineDynamicModule("UI");
         var tb = innerMod.DefineType("MoonDedicatedBrowserGui", TypeAttributes.Public, monoBehaviourType);
         // Il2CppInterop creates injected objects through a constructor taking the native IntPtr,
         // so this constructor only forwards it to the base.
         var innerCtor = tb.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, new Type[] { typeof(IntPtr) });
         var il = innerCtor.GetILGenerator();
-        il.Emit(System.Reflection.Emit.OpCodes.Ldarg_0);
-        il.Emit(System.Reflection.Emit.OpCodes.Ldarg_1);
-        il.Emit(System.Reflection.Emit.OpCodes.Call, monoBehaviourType.GetConstructor(new Type[] { typeof(IntPtr) })!);
-        il.Emit(System.Reflection.Emit.OpCodes.Ret);
+        il.Emit(OpCodes.Ldarg_0);
+        il.Emit(OpCodes.Ldarg_1);
+        il.Emit(OpCodes.Call, monoBehaviourType.GetConstructor(new Type[] { typeof(IntPtr) })!);
+        il.Emit(OpCodes.Ret);
         var onGui = tb.DefineMethod("OnGUI", MethodAttributes.Public, typeof(void), Type.EmptyTypes);
         il = onGui.GetILGenerator();
-        il.Emit(System.Reflection.Emit.OpCodes.Call, typeof(InGameBrowser).GetMethod("Render")!);
-        il.Emit(System.Reflection.Emit.OpCodes.Ret);
+        il.Emit(OpCodes.Call, typeof(InGameBrowser).GetMethod("Render")!);
+        il.Emit(OpCodes.Ret);
         var innerType = tb.CreateType();
         ClassInjector.RegisterTypeInIl2Cpp(innerType);
         object comp = plugin.GetType().GetMethod("AddComponent")!.MakeGenericMethod(innerType).Invoke(plugin, null)!;

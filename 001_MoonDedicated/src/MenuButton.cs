@@ -5,6 +5,7 @@
  * executes.
  */
 using System;
+using System.Reflection;
 using Il2CppInterop.Runtime;
 
 namespace MoonDedicated;
@@ -25,9 +26,8 @@ internal static partial class MenuButton
         choiceClass = Il2.Nested(Game.C("MoonSimpleKit"), "Choice");
         if (rowsField == IntPtr.Zero || homeRow == IntPtr.Zero || layout == IntPtr.Zero || choiceClass == IntPtr.Zero) throw new MissingMethodException("Main menu row builder is not available");
         // Il2Cpp UI delegates must reference the IL2CPP-side Action, not Mono.
-        var action = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetType("Il2CppSystem.Action")), t => t != null) ?? System.Reflection.Assembly.Load("Il2Cppmscorlib").GetType("Il2CppSystem.Action", true)!;
-        var conversion = System.Linq.Enumerable.Single(
-            typeof(Il2CppInterop.Runtime.DelegateSupport).GetMethods(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static),
+        var action = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("Il2CppSystem.Action")).FirstOrDefault(t => t != null) ?? Assembly.Load("Il2Cppmscorlib").GetType("Il2CppSystem.Action", true)!;
+        var conversion = typeof(DelegateSupport).GetMethods(BindingFlags.Public | BindingFlags.Static).Single(
             m => m.Name == "ConvertDelegate" && m.IsGenericMethodDefinition && m.GetParameters().Length == 1);
         // ConvertDelegate wraps OpenBrowser as an IL2CPP Action. actionRoot keeps that wrapper
         // referenced, and actionPointer is its native pointer.

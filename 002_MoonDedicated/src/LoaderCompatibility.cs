@@ -33,8 +33,6 @@ namespace MoonDedicated;
 [PatcherPluginInfo("moon.dedicated.loader", "Moon Dedicated Loader Compatibility", BuildVersion.Value)]
 public sealed class LoaderCompatibility : BasePatcher
 {
-    private static Delegate? classInitializer;
-
     /// <summary>
     /// Preloader entry: before the chainloader loads them, every generated interop assembly under
     /// BepInEx/interop with orphan nested types is repaired; clean ones are left untouched.
@@ -64,7 +62,7 @@ public sealed class LoaderCompatibility : BasePatcher
         {
             System.Reflection.Metadata.TypeDefinition type = reader.GetTypeDefinition(handle);
             // The low three bits hold visibility: 0 and 1 are top-level and 2 to 7 are nested, so
-            // a row with bits 2 goes on to the parent check.
+            // only a nested row goes on to the parent check.
             if (((int)type.Attributes & 7) <= 1) continue;
             // A nil declaring type means no nesting row names a parent for this nested type.
             if (type.GetDeclaringType().IsNil) count++;

@@ -1,5 +1,5 @@
 /*
- * Stand-in for BepInEx 6 (IL2CPP), Il2CppInterop and MonoMod, which no registry serves: only the
+ * Stand-in for BepInEx 6 (IL2CPP) and Il2CppInterop, which no registry serves: only the
  * members Moon Dedicated and its loader call. The host in stubs/Host does the chainloader's and the
  * preloader's part; detours swap the call slots that the stand-in native libraries export.
  */
@@ -184,14 +184,4 @@ namespace Il2CppInterop.Runtime.Injection
         public static void RegisterTypeInIl2Cpp(Type type) => registered.Add(type);
         internal static bool IsRegistered(Type type) => registered.Contains(type);
     }
-}
-
-namespace Il2CppInterop.Runtime.InteropTypes.Arrays
-{
-    internal static class Namespace { }
-}
-
-namespace MonoMod.RuntimeDetour
-{
-    internal static class Namespace { }
 }

@@ -55,7 +55,7 @@ internal static class Cfg
             ? Role.Server : Role.Client;
         ModDir = Path.Combine(bepInExRoot, "moon-ds");
         Directory.CreateDirectory(ModDir);
-        if (Role != Role.Server) return;                     // client leaves all hooks untouched
+        if (Role != Role.Server) return;                     // a client reads no server settings
 
         if (Env("MOON_SERVER_NAME").Trim().Length > 0) ServerName = Env("MOON_SERVER_NAME").Trim();
         if (ServerName.Length > 63) ServerName = ServerName.Substring(0, 63);

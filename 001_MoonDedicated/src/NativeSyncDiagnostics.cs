@@ -157,8 +157,9 @@ namespace MoonDedicated
             var lines = Il2.Fields(Il2.ClassOf(world)).Where(f => (Il2.FieldFlags(f) & 0x10) == 0)
                 .Select(f => Il2.FieldType(f) + " " + Il2.FieldName(f) + " @" + Il2.FieldOffset(f)
                     + " = 0x" + Il2.GetField<long>(world, f).ToString("x"));
-            File.WriteAllLines(OutputPath(label), lines);
-            Log.Info("native probe: entities written to " + OutputPath(label));
+            var path = OutputPath(label);
+            File.WriteAllLines(path, lines);
+            Log.Info("native probe: entities written to " + path);
         }
 
         static void Dump(nint world, string label)
@@ -176,8 +177,9 @@ namespace MoonDedicated
                 text.AppendLine("page " + i + ": " + data.Length + " bytes, sha256 "
                     + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(data)));
             }
-            File.WriteAllText(OutputPath(label), text.ToString());
-            Log.Info("native probe: dump written to " + OutputPath(label));
+            var path = OutputPath(label);
+            File.WriteAllText(path, text.ToString());
+            Log.Info("native probe: dump written to " + path);
         }
 
         /// <summary>
